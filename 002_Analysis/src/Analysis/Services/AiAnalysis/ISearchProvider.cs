@@ -4,9 +4,7 @@ using System.Threading.Tasks;
 namespace Analysis.Services.AiAnalysis
 {
     /// <summary>
-    /// 联网搜索能力抽象（Tavily/Bing等后续接入）。
-    /// 当前阶段无任何LLM服务商提供可靠实时联网搜索，本接口保留以便后续接入，
-    /// 当前MVP不依赖此能力。
+    /// 联网搜索能力抽象：无内置搜索的网关经web_search工具调用（当前实现：博查BochaSearchProvider）。
     /// </summary>
     public interface ISearchProvider
     {

@@ -97,7 +97,7 @@ public class LlmUserSettingsStore : ILlmUserSettingsStore, ISingletonDependency
     }
 
     /// <summary>DPAPI 加密：与 Windows 用户绑定，换机/换账户不可解</summary>
-    private static string EncryptApiKey(string plainApiKey)
+    internal static string EncryptApiKey(string plainApiKey)
     {
         if (string.IsNullOrEmpty(plainApiKey))
             return string.Empty;
@@ -114,7 +114,7 @@ public class LlmUserSettingsStore : ILlmUserSettingsStore, ISingletonDependency
         }
     }
 
-    private static string DecryptApiKey(string encryptedBase64)
+    internal static string DecryptApiKey(string encryptedBase64)
     {
         // Whitespace-only ciphertext is treated as no key.
         if (string.IsNullOrWhiteSpace(encryptedBase64))

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Analysis.Common.Core;
-using Analysis.Common.Core.Observable;
 using Analysis.Common.Core.Token;
 using MainService.Shared.Dtos;
 using MainService.Shared.Helpers;

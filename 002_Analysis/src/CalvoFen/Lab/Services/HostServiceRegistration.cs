@@ -133,7 +133,7 @@ public static class HostServiceRegistration
     services.AddTransient<IHttpFetchService, HttpFetchService>();
 
     // ========= 6. 自动扫描 Marker 接口批量注册 =========
-    services.AddDependencyByMarkerInterfaces(new[] { Assembly.GetExecutingAssembly() });
+    services.AddDependencyByMarkerInterfaces(new[] { Assembly.GetExecutingAssembly(), typeof(ITokenService).Assembly });
     // ========= 7. IPasswordEncryptionService（DPAPI）=========
     services.AddSingleton<IPasswordEncryptionService>(sp => new DpapiEncryptionService(
       loggerFactory.CreateLogger<DpapiEncryptionService>()

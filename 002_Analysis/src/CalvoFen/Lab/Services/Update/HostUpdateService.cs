@@ -28,7 +28,7 @@ public static class HostUpdateService
     /// <summary>升级包落位目录（安装目录内的 update\）。</summary>
     public static string UpdateDir => Path.Combine(InstallRoot, "update");
 
-    private static string StartExePath => Path.Combine(InstallRoot, "Start.exe");
+    public static string StartExePath => Path.Combine(InstallRoot, "Start.exe");
 
     public static string BaseUrl()
     {
