@@ -9,8 +9,8 @@ namespace Analysis.Services.AiAnalysis
     /// </summary>
     public interface ILlmUserSettingsStore
     {
-        /// <summary>读取当前用户保存的配置；无任何已有配置时返回默认配置（非异常）</summary>
-        Task<LlmConnectionSettings> LoadAsync();
+        /// <summary>读取当前用户保存的配置；无任何已有配置时返回null（非异常）</summary>
+        Task<LlmConnectionSettings?> LoadAsync();
 
         /// <summary>保存配置到当前用户（apiKey加密落盘，明文不出内存）</summary>
         Task SaveAsync(LlmConnectionSettings settings);
