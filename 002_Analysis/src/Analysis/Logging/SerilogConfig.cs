@@ -82,6 +82,8 @@ namespace Analysis.Logging
                     // removed, e.g. "abc" becomes abc and [1, 2] becomes 1, 2.
                     var v = p.Value.ToString().Trim('"');
                     if (v.Length >= 2 && v[0] == '[' && v[^1] == ']') v = v[1..^1];
+                    // 属性值（如 {HubUrl}、{RequestUrl}）同样脱敏，否则主机名经键值对泄露
+                    if (_hostRegex != null) v = _hostRegex.Replace(v, "[server]");
                     extra.Add(p.Key + "=" + v);
                 }
 

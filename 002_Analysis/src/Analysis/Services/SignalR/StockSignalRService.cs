@@ -29,6 +29,8 @@ namespace Analysis.Services.SignalR
         private HubConnection? _hubConnection;
         private IDisposable? _reconnectDisposable;
         private bool _isReconnecting;
+        // 由 StopAsync 主动停止时置 1：Closed 无异常也可能是服务端正常关闭（如重启），二者需区分
+        private int _stopRequested;
 
         // 统计计数
         private int _totalReconnectCount;
@@ -453,10 +455,11 @@ namespace Analysis.Services.SignalR
                 if (!_disposed)
                     _isConnectedSubject.OnNext(false);
             }
-            if (exception != null)
+            if (Interlocked.Exchange(ref _stopRequested, 0) == 0 || exception != null)
             {
-                // 异常断开：触发自定义重连
-                PushConnectionError(exception);
+                // 异常断开或服务端关闭：触发自定义重连
+                if (exception != null)
+                    PushConnectionError(exception);
                 _logger.LogWarning(exception, "SignalR 连接断开，触发自定义自动重连");
                 // Fire-and-forget: the method catches its own exceptions, and a second call while
                 // a loop is running returns at once.
@@ -466,7 +469,7 @@ namespace Analysis.Services.SignalR
             {
                 // 手动断开
                 _logger.LogInformation("SignalR 连接被手动停止");
-                // A Closed event with no exception comes from a requested stop, not from a
+                // A Closed event with no exception after StopAsync is a requested stop, not a
                 // failure. Any running custom reconnect is cancelled instead of started.
                 Interlocked.Exchange(ref _currentReconnectAttempt, 0);
                 lock (_connectionStateLock)
@@ -664,6 +667,9 @@ namespace Analysis.Services.SignalR
                             _reconnectDisposable = null;
                             lock (_counterLock)
                                 _lastConnectedTime = DateTime.Now;
+                            // 与 ConnectAsync / Reconnected 一致推送已连接，订阅方据此重发订阅
+                            if (!_disposed)
+                                _isConnectedSubject.OnNext(true);
                         }
                         ResetReconnectingFlag();
                         _logger.LogInformation("自动重连完成，连接成功");
@@ -848,6 +854,7 @@ namespace Analysis.Services.SignalR
                 _logger.LogInformation("开始停止 SignalR 连接");
                 // A successful stop also raises Closed with a null exception, which resets the
                 // attempt counter.
+                Interlocked.Exchange(ref _stopRequested, 1);
                 await _hubConnection.StopAsync(cancellationToken).ConfigureAwait(false); // 核心异步方法
                 lock (_connectionStateLock)
                 {
