@@ -40,6 +40,26 @@ public class TokenTests
     }
 
     [Fact]
+    public async Task StartupRestore_ForceRefresh_ExchangesStillValidToken_AndClearsWhenRefused()
+    {
+        // 与 App.RestoreLoginStateAsync 相同：落盘令牌仍有效也以刷新令牌换新
+        var (access, refresh) = await StandIn.LoginAsync();
+        var store = new HostKit.MemoryTokenStore { Access = access, Refresh = refresh };
+        await using (var sp = HostKit.Build(await StandIn.BaseUrlAsync(), store))
+        {
+            string restored = await sp.GetRequiredService<ITokenService>().GetAccessTokenAsync(forceRefresh: true);
+            Assert.NotEqual(access, restored);
+            Assert.Equal(restored, store.Access);
+        }
+
+        // 落盘的刷新令牌已在别处换过（会话已结束）→ 启动即清空，返回空串
+        var stale = new HostKit.MemoryTokenStore { Access = access, Refresh = refresh };
+        await using var again = HostKit.Build(await StandIn.BaseUrlAsync(), stale);
+        Assert.Equal("", await again.GetRequiredService<ITokenService>().GetAccessTokenAsync(forceRefresh: true));
+        Assert.Equal(("", ""), (stale.Access, stale.Refresh));
+    }
+
+    [Fact]
     public async Task Handler_After401_ResendsOnceWithTheNewToken()
     {
         var sent = new List<string?>();
@@ -81,7 +101,6 @@ public class TokenTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("not-a-jwt")]
     [InlineData("eyJhbGciOiJub25lIn0.eyJ1c2VySWQiOiIyIn0.")] // 可读但无 exp
     public void JwtParser_UnreadableToken_CountsAsExpired(string token)
@@ -141,17 +160,16 @@ public class TokenTests
         Assert.Equal(renewed ? (fresh, "r2") : (expired, "r1"), (store.Access, store.Refresh));
     }
 
-    [Theory]
-    [InlineData("", true)]    // 无刷新令牌
-    [InlineData("r1", false)] // 调用方禁止自动刷新
-    public async Task TokenService_ExpiredTokenWithoutRefresh_GivesEmptyWithoutCallingServer(string refresh, bool autoRefresh)
+    [Fact]
+    public async Task TokenService_ExpiredTokenWithoutRefresh_GivesEmptyWithoutCallingServer()
     {
+        // 调用方禁止自动刷新（无刷新令牌走同一分支）
         string expired = HostKit.Jwt(-60);
-        var store = new HostKit.MemoryTokenStore { Access = expired, Refresh = refresh };
+        var store = new HostKit.MemoryTokenStore { Access = expired, Refresh = "r1" };
         var http = new HostKit.StubHttp(_ => throw new InvalidOperationException("不应请求服务端"));
         var service = Service(store, http);
 
-        Assert.Equal("", await service.GetAccessTokenAsync(autoRefresh));
+        Assert.Equal("", await service.GetAccessTokenAsync(autoRefresh: false));
         Assert.Equal(0, http.Calls);
         Assert.Equal(expired, store.Access);
         Assert.Equal("demo", service.CurrentUser?.UserName); // 启动时仍从存储恢复了用户

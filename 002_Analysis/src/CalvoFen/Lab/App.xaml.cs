@@ -90,7 +90,7 @@ public partial class App : System.Windows.Application
         // 壳 WebView2 独立用户数据目录，需独立解析壳账号 Preferences.Theme，避免重启后前端 light、壳 dark 漂移。
         IsDarkChrome = ReadSavedThemeIsDark();
 
-        // ★ 启动登录态恢复（REVIEW-4 #26 纠偏：paperTrader "自动登录"未兑现）—— 落盘 token 仍有效或刷新成功则自动登录、仅失效时才要求重新登录。
+        // ★ 启动登录态恢复（REVIEW-4 #26 纠偏：paperTrader "自动登录"未兑现）—— 实例 token 落盘且刷新成功则自动登录、仅失效时才要求重新登录。
         // 恢复任务交由壳窗口（WebShellWindow.ShowWindow）await，完成前显示启动页、严禁 fire-and-forget 后先渲染登录页
         LoginRestoreTask = RestoreLoginStateAsync();
     }
@@ -156,8 +156,8 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>启动登录态恢复（REVIEW-4 #26 纠偏：paperTrader "自动登录"语义）。
-    /// 经 LoadOrGenerateDeviceIdAsync 取落盘凭据，再调 GetAccessTokenAsync(autoRefresh:true)：
-    /// 落盘 access_token 仍有效则原样返回，临近过期/已过期才以 refresh_token 换新。
+    /// 经 LoadOrGenerateDeviceIdAsync 取落盘凭据，再调 GetAccessTokenAsync(forceRefresh:true)
+    /// 以 refresh_token 换新 access_token。
     /// refresh 仍有效 → 自动登录；refresh 失效 → GetAccessTokenAsync 返回空串，
     /// 壳窗口据此跳登录页要求重新登录。</summary>
     private static async Task RestoreLoginStateAsync()
@@ -173,10 +173,9 @@ public partial class App : System.Windows.Application
                 return;
             }
             await tokenSvc.LoadOrGenerateDeviceIdAsync();
-            // A still-valid saved token is returned as it is; an expired or near-expiry one is
-            // exchanged with the saved refresh token. An empty result means the saved login cannot
-            // be restored.
-            var access = await tokenSvc.GetAccessTokenAsync(autoRefresh: true);
+            // forceRefresh always exchanges the saved refresh token at startup. A null, empty or
+            // whitespace result means the saved login cannot be restored.
+            var access = await tokenSvc.GetAccessTokenAsync(forceRefresh: true);
             if (string.IsNullOrWhiteSpace(access))
             {
                 Log.Warning("登录态恢复得到空 Token（token 文件缺失/刷新被拒已清除）——需人工滑块登录");

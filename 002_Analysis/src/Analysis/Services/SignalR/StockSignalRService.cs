@@ -37,7 +37,7 @@ namespace Analysis.Services.SignalR
         private int _totalErrorCount;
         /// <summary>
         /// Counts failed StartAsync calls made by the custom reconnect loop. It is reset to 0 on a
-        /// successful connect, on Reconnected, and on a Closed event without an exception.
+        /// successful connect, on Reconnected, and on the Closed event that follows StopAsync.
         /// </summary>
         private int _currentReconnectAttempt;
 
@@ -691,7 +691,7 @@ namespace Analysis.Services.SignalR
                         ResetReconnectingFlag();
                     });
 
-                // The handle is stored so that StopAsync, ConnectAsync, a clean Closed event, or
+                // The handle is stored so that StopAsync, ConnectAsync, the Closed event after StopAsync, or
                 // disposal can cancel the loop through its CancellationToken. If the sequence
                 // already finished during Subscribe, the handle stored here is a completed
                 // subscription and disposing it does nothing.
@@ -866,11 +866,14 @@ namespace Analysis.Services.SignalR
             }
             catch (OperationCanceledException)
             {
+                // 停止未完成：清除主动停止标记，之后的服务端断开仍按异常断开重连
+                Interlocked.Exchange(ref _stopRequested, 0);
                 _logger.LogWarning("停止操作被取消");
                 throw;
             }
             catch (Exception ex)
             {
+                Interlocked.Exchange(ref _stopRequested, 0);
                 PushConnectionError(ex);
                 _logger.LogError(ex, "停止 SignalR 连接失败");
                 throw;

@@ -13,9 +13,10 @@ namespace Analysis.Common.Core.Token
         UserInfoDto? CurrentUser { get; }
 
         /// <summary>
-        /// 异步获取AccessToken：可用则直接返回；否则 autoRefresh 为 true 时用刷新令牌换新，失败返回空串
+        /// 异步获取AccessToken：可用则直接返回；否则 autoRefresh 为 true 时用刷新令牌换新，失败返回空串；
+        /// forceRefresh 为 true 时即使可用也换新（启动登录态恢复用）
         /// </summary>
-        Task<string> GetAccessTokenAsync(bool autoRefresh = true);
+        Task<string> GetAccessTokenAsync(bool autoRefresh = true, bool forceRefresh = false);
 
         /// <summary>
         /// 异步加载或生成设备唯一标识符（Device ID）

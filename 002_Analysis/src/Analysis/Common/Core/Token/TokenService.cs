@@ -74,14 +74,18 @@ namespace Analysis.Common.Core.Token
         /// <summary>
         /// 异步获取AccessToken（主令牌）
         /// 🔑 行为（逻辑）： 等待初始化完成；Token可用 ? 直接返回 : 否则如果允许自动刷新 ? 调用刷新器刷新 : 返回空
+        /// forceRefresh：跳过「Token可用直接返回」，总以刷新令牌换新（其他调用方在此期间已刷新则复用其结果）
         /// </summary>
-        public async Task<string> GetAccessTokenAsync(bool autoRefresh = true)
+        public async Task<string> GetAccessTokenAsync(bool autoRefresh = true, bool forceRefresh = false)
         {
             // 1. 等待初始化完成（避免首次使用空Token）
             await _initializationTask;
 
+            // ✅ 记录进入时的Token：强制刷新时，只有被其他请求换新的Token才可直接复用
+            string enteredAccessToken = _accessToken;
+
             // 2. (从缓存)若Token有效（未过期 + 未到刷新窗口）直接返回
-            if (IsTokenUsable(_accessToken))
+            if (!forceRefresh && IsTokenUsable(_accessToken))
             {
                 // A token returned here has more than TokenRefreshLeadTimeMinutes left before
                 // expiry.
@@ -111,7 +115,7 @@ namespace Analysis.Common.Core.Token
                 try
                 {
                     // 双重检查：等待锁期间，其他请求可能已刷新成功
-                    if (IsTokenUsable(_accessToken))
+                    if (IsTokenUsable(_accessToken) && (!forceRefresh || !string.Equals(_accessToken, enteredAccessToken, StringComparison.Ordinal)))
                     {
                         // Another caller may have refreshed while this one waited for the lock.
                         return _accessToken;
