@@ -140,12 +140,6 @@ public sealed class AuthStore
         }
     }
 
-    /// <summary>按用户 ID 取账号。</summary>
-    public UserAccount? FindById(int userId)
-    {
-        lock (_lock) return _users.FirstOrDefault(u => u.UserId == userId);
-    }
-
     /// <summary>签发一对新令牌（访问令牌 + 一次性刷新令牌）。</summary>
     public LoginOrRefreshTokenResponseDto Issue(UserAccount user, string clientIp, string deviceId)
     {

@@ -1,4 +1,4 @@
-// 替身：替代真实后端 MainService 的宿主装配：配置（appsettings.json 在程序目录）、JWT 认证、各端点组与行情 Hub、大模型网关。
+// 替身：替代真实后端 MainService 的宿主装配：配置（appsettings.json 在程序目录）、JWT 认证、各端点组与行情 Hub、大模型网关与博查搜索。
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using MainService.Llm;
 using MainService.Market;
@@ -53,6 +53,7 @@ public static class MainServiceApp
         app.MapUpdates();
         app.MapMarket();
         app.MapLlmGateway();
+        app.MapBochaSearch();
         return app;
     }
 }

@@ -1,4 +1,4 @@
-// 替身：替代真实后端的升级服务：宿主升级清单 api/update/check 与文件下载 api/update/download，
+// 替身：替代真实后端的升级服务：宿主升级清单 api/update/check、文件下载 api/update/download 与完整包 api/update/full-package，
 // 前端热更清单 api/update/frontend/manifest 与 zip 包。清单在请求时由发布目录现算（路径、大小、sha256），不需鉴权。
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -17,8 +17,8 @@ public static class UpdateEndpoints
         var version = app.Configuration["Update:Version"] ?? "0.0.0";
 
         // 宿主升级清单：{ enabled, manifest { version, files[{path,size,lastWriteTimeUtc,sha256}], baseUrl, fullPackageUrl } }
-        // baseUrl 留空，客户端改走 api/update/download?path=
-        app.MapGet("api/update/check", () =>
+        // baseUrl 留空，客户端改走 api/update/download?path=；fullPackageUrl 指向本替身的完整包
+        app.MapGet("api/update/check", (HttpRequest request) =>
         {
             var files = ListFiles(hostDir).Select(f => new
             {
@@ -27,10 +27,11 @@ public static class UpdateEndpoints
                 lastWriteTimeUtc = File.GetLastWriteTimeUtc(f),
                 sha256 = Sha256Hex(File.ReadAllBytes(f))
             }).ToList();
+            var fullPackageUrl = $"{request.Scheme}://{request.Host}{request.PathBase}/api/update/full-package";
             return ApiResults.Ok(new
             {
                 enabled = files.Count > 0,
-                manifest = new { version, files, baseUrl = string.Empty, fullPackageUrl = string.Empty }
+                manifest = new { version, files, baseUrl = string.Empty, fullPackageUrl }
             });
         });
 
@@ -44,6 +45,11 @@ public static class UpdateEndpoints
                 return Results.BadRequest("路径越界");
             return File.Exists(full) ? Results.File(full, "application/octet-stream") : Results.NotFound();
         });
+
+        // 完整包：宿主发布目录整体打 zip；目录为空则 404
+        app.MapGet("api/update/full-package", () => ListFiles(hostDir) is { Count: > 0 } files
+            ? Results.File(ZipFiles(hostDir, files), "application/zip", $"host-{version}.zip")
+            : Results.NotFound());
 
         // 前端热更清单（裸对象，FeManifestDto）：zip 名为 "<hash>.zip"，相对清单地址解析
         app.MapGet("api/update/frontend/manifest", () =>
@@ -81,10 +87,7 @@ public static class UpdateEndpoints
 
     private static string Sha256Hex(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
-    /// <summary>
-    /// 现打前端 zip：hash 取各文件相对路径与内容的 sha256 前 16 位；条目时间取文件修改时间，
-    /// 同一内容两次打包字节一致（清单的 sha256 与随后下载的包相符）。
-    /// </summary>
+    /// <summary>现打前端 zip：hash 取各文件相对路径与内容的 sha256 前 16 位。</summary>
     private static (string Hash, byte[] Zip, DateTime BuildTimeUtc) BuildFrontendZip(string dir)
     {
         var files = ListFiles(dir);
@@ -92,23 +95,32 @@ public static class UpdateEndpoints
             return (string.Empty, [], default);
 
         using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        foreach (var file in files)
+        {
+            hasher.AppendData(Encoding.UTF8.GetBytes(Relative(dir, file) + "\n"));
+            hasher.AppendData(File.ReadAllBytes(file));
+        }
+        var hash = Convert.ToHexString(hasher.GetHashAndReset()).ToLowerInvariant()[..16];
+        return (hash, ZipFiles(dir, files), files.Max(File.GetLastWriteTimeUtc));
+    }
+
+    /// <summary>
+    /// 把目录下的文件打成 zip（条目为相对路径）：条目时间取文件修改时间，
+    /// 同一内容两次打包字节一致（清单的 sha256 与随后下载的包相符）。
+    /// </summary>
+    private static byte[] ZipFiles(string dir, List<string> files)
+    {
         using var buffer = new MemoryStream();
         using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
         {
             foreach (var file in files)
             {
-                var relative = Relative(dir, file);
-                var content = File.ReadAllBytes(file);
-                hasher.AppendData(Encoding.UTF8.GetBytes(relative + "\n"));
-                hasher.AppendData(content);
-
-                var entry = archive.CreateEntry(relative, CompressionLevel.Optimal);
+                var entry = archive.CreateEntry(Relative(dir, file), CompressionLevel.Optimal);
                 entry.LastWriteTime = File.GetLastWriteTime(file);
                 using var stream = entry.Open();
-                stream.Write(content);
+                stream.Write(File.ReadAllBytes(file));
             }
         }
-        var hash = Convert.ToHexString(hasher.GetHashAndReset()).ToLowerInvariant()[..16];
-        return (hash, buffer.ToArray(), files.Max(File.GetLastWriteTimeUtc));
+        return buffer.ToArray();
     }
 }

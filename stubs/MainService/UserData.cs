@@ -1,6 +1,5 @@
 // 替身：替代真实后端的用户数据接口：会员状态 api/member/my、系统配置 api/admin/settings、公开配置 api/public/config/*、
 // 用户指标规则 api/user/metric-rules/*、自选股 api/user/watchlist/*。全部在内存中，按令牌中的 userId 隔离。
-using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using MainService.Shared.Dtos;
 using MainService.Shared.Dtos.Member;
@@ -9,20 +8,6 @@ using MainService.Shared.Helpers;
 using Microsoft.AspNetCore.Mvc;
 
 namespace MainService;
-
-/// <summary>会员状态：默认无付费会员；没有任何 HTTP 路由能改它。</summary>
-public static class MemberStore
-{
-    private static readonly ConcurrentDictionary<int, MyMembershipDto> Grants = new();
-
-    /// <summary>仅供测试自行调用：给指定用户开通会员（到期时间之后自动失效）。</summary>
-    public static void GrantMembershipForTest(int userId, string levelName, DateTime expiresAt) =>
-        Grants[userId] = new MyMembershipDto { IsMember = true, LevelName = levelName, ExpiresAt = expiresAt };
-
-    /// <summary>当前会员状态：无授予或已到期 → 非会员。</summary>
-    public static MyMembershipDto Get(int userId) =>
-        Grants.TryGetValue(userId, out var grant) && grant.ExpiresAt > DateTime.UtcNow ? grant : new MyMembershipDto { IsMember = false };
-}
 
 /// <summary>系统配置、各用户的指标规则与自选股。</summary>
 public sealed class UserDataStore
@@ -138,7 +123,8 @@ public static class UserDataEndpoints
 {
     public static void MapUserData(this WebApplication app)
     {
-        app.MapGet("api/member/my", (HttpContext http) => ApiResults.Ok(MemberStore.Get(http.User.UserId())))
+        // 会员状态：替身没有付费会员，一律答非会员
+        app.MapGet("api/member/my", () => ApiResults.Ok(new MyMembershipDto { IsMember = false }))
             .RequireAuthorization();
 
         MapSettings(app);

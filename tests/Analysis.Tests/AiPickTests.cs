@@ -1,7 +1,9 @@
+using Analysis.Common.Core;
 using Analysis.Services;
 using Analysis.Services.AiAnalysis;
 using MainService.Market;
 using MainService.Shared.Dtos;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -59,26 +61,16 @@ public class AiPickTests
         Assert.Equal(0, llm.Calls);
     }
 
-    [Theory]
-    [InlineData("[[garbage]]", false)]
-    [InlineData("[[garbage-once]]", true)]
-    public async Task RunAsync_UnreadableOutput_RetriesOnce_ThenFallsBackToScoreOrder(string marker, bool retryRecovers)
+    [Fact]
+    public async Task RunAsync_UnreadableOutput_RetryRecovers()
     {
-        var plate = new List<DynamicPlateDto> { AiKit.Row("600001", 60), AiKit.Row("600002", 90), AiKit.Row("600003", 75) };
+        var llm = new AiKit.CannedLlm("好的，几支票都还行，建议多关注热门板块。", "{\"picks\":[{\"secu_code\":\"600002\"}]}");
 
-        var outcome = await AiKit.Service(AiKit.Llm(), new AiKit.FakeStock()).RunAsync(new AiPickRunOptions
-        {
-            Settings = await AiKit.SettingsAsync(), PlateStocks = plate, TopN = 10, PickCount = 2, FreeTextConditions = marker,
-        }, null);
+        var outcome = await AiKit.Service(llm, new AiKit.FakeStock()).RunAsync(AiKit.ThreeRowOptions(), null);
 
-        Assert.Equal(retryRecovers, outcome.Success);
-        Assert.Equal(!retryRecovers, outcome.Degraded);
-        Assert.NotNull(outcome.Record);
-        if (retryRecovers) return;
-        Assert.StartsWith("重试后仍无法解析：输出中没有找到 JSON 对象", outcome.DegradedReason);
-        Assert.Equal(["600002", "600003"], outcome.Results.Select(r => r.SecuCode));
-        Assert.All(outcome.Results, r => Assert.Equal(0, r.HotScore + r.FundamentalScore + r.TechnicalScore));
-        Assert.True(outcome.Record!.Degraded);
+        Assert.True(outcome.Success, outcome.DegradedReason);
+        Assert.Equal(2, llm.Calls);
+        Assert.Equal(["600002"], outcome.Results.Select(r => r.SecuCode));
     }
 
     [Fact]
@@ -99,22 +91,29 @@ public class AiPickTests
     }
 
     [Fact]
-    public async Task RunAsync_ToolSearch_FailingSearchIsFedBackAsText_AndRunSucceeds()
+    public async Task RunAsync_ToolSearch_SearchesPoolIndustriesViaBocha_AndRunSucceeds()
     {
-        var settings = await AiKit.SettingsAsync();
-        settings.EnableSearch = true;
-        var search = new AiKit.FakeSearch(throws: true);
-        var service = new AiPickService(AiKit.Llm(), new AiKit.FakeStock(), new AiPickHistoryStore(), search,
-            new AiKit.FakeBocha("bocha-key"), NullLogger<AiPickService>.Instance);
+        var market = new MarketData();
+        var plate = market.Plate(market.LatestDate);
+        var pool = plate.OrderByDescending(p => p.Score).Take(10).ToList();
+        var leadingIndustry = pool.GroupBy(p => p.IndustryName).OrderByDescending(g => g.Count()).First().Key;
 
-        var outcome = await service.RunAsync(new AiPickRunOptions
-        {
-            Settings = settings, PlateStocks = [AiKit.Row("600001", 50)], TopN = 10, PickCount = 1,
-            FreeTextConditions = "[[tool:web_search]] 今日热点板块",
-        }, null);
+        var (outcome, toolText) = await AiKit.RunWithSearchAsync("sk-bocha-local", plate);
 
         Assert.True(outcome.Success, outcome.DegradedReason);
-        Assert.Equal([("今日热点板块", "oneWeek")], search.Calls);
+        Assert.All(outcome.Results, r => Assert.Contains(r.SecuCode, pool.Select(p => p.Code)));
+        Assert.Contains("已参考联网搜索结果", outcome.MarketSummary);
+        Assert.StartsWith("1. " + leadingIndustry + "板块", toolText);
+        Assert.Contains("来源：行情替身", toolText);
+    }
+
+    [Fact]
+    public async Task RunAsync_ToolSearch_RefusedBochaKey_IsFedBackAsText_AndRunSucceeds()
+    {
+        var (outcome, toolText) = await AiKit.RunWithSearchAsync("sk-wrong", [AiKit.Row("600001", 50, "甲")]);
+
+        Assert.True(outcome.Success, outcome.DegradedReason);
+        Assert.StartsWith("搜索失败：HTTP 401", toolText);
         Assert.Contains("已参考联网搜索结果", outcome.MarketSummary);
     }
 
@@ -124,7 +123,7 @@ public class AiPickTests
         var request = new LlmChatRequest
         {
             Model = "calvofen-analyst",
-            Messages = [new LlmChatMessage { Role = "user", Content = "[[tool:web_search]] 北向资金" }],
+            Messages = [new LlmChatMessage { Role = "user", Content = "【候选股票池】字段顺序：代码|名称|行业\n600001|甲|半导体" }],
             Tools = [new LlmToolDefinition { Function = new LlmFunctionSpec { Name = "web_search" } }],
         };
         var calls = new List<(string Name, string Args)>();
@@ -136,8 +135,9 @@ public class AiPickTests
         }, 4);
 
         Assert.Equal("web_search", Assert.Single(calls).Name);
-        Assert.Contains("北向资金", calls[0].Args);
-        Assert.Contains("已参考工具结果：工具结果-7Q", result.Content);
+        Assert.Contains("半导体", calls[0].Args);
+        Assert.Contains("已参考联网搜索结果", result.Content);
+        Assert.Contains("\"secu_code\":\"600001\"", result.Content);
         Assert.Null(result.ToolCalls);
         Assert.Equal(["user", "assistant", "tool"], request.Messages.Select(m => m.Role));
         Assert.Equal(request.Messages[1].ToolCalls![0].Id, request.Messages[2].ToolCallId);
@@ -146,9 +146,12 @@ public class AiPickTests
     [Fact]
     public async Task ListModelsAsync_ReturnsGatewayModelsSorted()
     {
-        var models = await AiKit.Llm().ListModelsAsync(await AiKit.SettingsAsync());
+        // 第三方网关不保证顺序：由测试侧处理器给出乱序列表
+        var gateway = new HostKit.StubHttp(_ => HostKit.Json("{\"data\":[{\"id\":\"qwen-plus\"},{\"id\":\" \"},{\"id\":\"DeepSeek-V3\"},{\"id\":\"glm-4\"}]}"));
 
-        Assert.Equal(["calvofen-analyst", "calvofen-analyst-mini"], models);
+        var models = await AiKit.Llm(gateway).ListModelsAsync(await AiKit.SettingsAsync());
+
+        Assert.Equal(["DeepSeek-V3", "glm-4", "qwen-plus"], models);
     }
 
     [Theory]
@@ -265,12 +268,34 @@ internal static class AiKit
         Model = "calvofen-analyst",
     };
 
-    /// <summary>与宿主相同：LlmChatClient 取 IHttpClientFactory 的 "LlmClient"。</summary>
-    public static LlmChatClient Llm()
+    /// <summary>与宿主相同：LlmChatClient 取 IHttpClientFactory 的 "LlmClient"；可换成测试侧的 HTTP 处理器。</summary>
+    public static LlmChatClient Llm(HttpMessageHandler? handler = null)
     {
         var services = new ServiceCollection();
-        services.AddHttpClient("LlmClient");
+        var client = services.AddHttpClient("LlmClient");
+        if (handler is not null) client.ConfigurePrimaryHttpMessageHandler(() => handler);
         return new LlmChatClient(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), NullLogger<LlmChatClient>.Instance);
+    }
+
+    /// <summary>
+    /// 开启联网搜索跑一轮：替身网关 + 真实博查搜索（Bocha:Endpoint 指向博查替身，Key 在内存）；
+    /// 返回结果与回传给模型的工具消息正文。
+    /// </summary>
+    public static async Task<(AiPickOutcome Outcome, string ToolText)> RunWithSearchAsync(string bochaKey, List<DynamicPlateDto> plate)
+    {
+        var settings = await SettingsAsync();
+        settings.EnableSearch = true;
+        var services = new ServiceCollection();
+        services.AddHttpClient();
+        var fetch = new HttpFetchService(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), NullLogger<HttpFetchService>.Instance);
+        var config = new ConfigurationBuilder()
+            .AddInMemoryCollection([new("Bocha:Endpoint", await StandIn.BaseUrlAsync() + "bocha/v1/web-search")]).Build();
+        var llm = new RecordingLlm(Llm());
+        var service = new AiPickService(llm, new FakeStock(), new AiPickHistoryStore(),
+            new BochaSearchProvider(fetch, new FakeBocha(bochaKey), config), new FakeBocha(bochaKey), NullLogger<AiPickService>.Instance);
+
+        var outcome = await service.RunAsync(new AiPickRunOptions { Settings = settings, PlateStocks = plate, TopN = 10, PickCount = 3 }, null);
+        return (outcome, llm.Requests[0].Messages.Single(m => m.Role == "tool").Content!);
     }
 
     /// <summary>真实 StockApiClient：ApiClientService 经带登录令牌的 "TokenClient" 访问替身。</summary>
@@ -288,8 +313,9 @@ internal static class AiKit
         return new StockApiClient(new ApiClientService(factory, NullLogger<ApiClientService>.Instance));
     }
 
+    /// <summary>不开联网搜索的服务：搜索不会被调用，博查 Key 为空。</summary>
     public static AiPickService Service(ILlmChatClient llm, IStockApiClient stock) =>
-        new(llm, stock, new AiPickHistoryStore(), new FakeSearch(throws: false), new BochaSettingsStore(), NullLogger<AiPickService>.Instance);
+        new(llm, stock, new AiPickHistoryStore(), new NoSearch(), new BochaSettingsStore(), NullLogger<AiPickService>.Instance);
 
     public static DynamicPlateDto Row(string code, double score, string? name = null, double change = 1, double yesterday = 1) =>
         new() { SecuCode = code, NameAbbr = name ?? "", Score = score, Price = 10, ChangeRate = change, ChangeRateYesterday = yesterday };
@@ -323,16 +349,30 @@ internal static class AiKit
             Task.FromResult(new List<string>());
     }
 
-    /// <summary>不访问博查的搜索：记录查询，按需抛错。</summary>
-    public sealed class FakeSearch(bool throws) : ISearchProvider
+    /// <summary>转给真实客户端，留下带工具的请求（工具循环会把 assistant / tool 消息追加进请求）。</summary>
+    public sealed class RecordingLlm(ILlmChatClient inner) : ILlmChatClient
     {
-        public List<(string, string)> Calls { get; } = [];
+        public List<LlmChatRequest> Requests { get; } = [];
 
-        public Task<string> SearchWebAsync(string query, string freshness, CancellationToken cancellationToken = default)
+        public Task<LlmChatResult> ChatAsync(LlmConnectionSettings settings, LlmChatRequest request, CancellationToken cancellationToken = default) =>
+            inner.ChatAsync(settings, request, cancellationToken);
+
+        public Task<LlmChatResult> ChatWithToolsAsync(LlmConnectionSettings settings, LlmChatRequest request,
+            Func<string, string, Task<string>> toolExecutor, int maxToolRounds, CancellationToken cancellationToken = default)
         {
-            Calls.Add((query, freshness));
-            return throws ? throw new HttpRequestException("搜索服务不可用") : Task.FromResult("搜索结果：" + query);
+            Requests.Add(request);
+            return inner.ChatWithToolsAsync(settings, request, toolExecutor, maxToolRounds, cancellationToken);
         }
+
+        public Task<List<string>> ListModelsAsync(LlmConnectionSettings settings, CancellationToken cancellationToken = default) =>
+            inner.ListModelsAsync(settings, cancellationToken);
+    }
+
+    /// <summary>未开联网搜索的用例不会走到这里。</summary>
+    public sealed class NoSearch : ISearchProvider
+    {
+        public Task<string> SearchWebAsync(string query, string freshness, CancellationToken cancellationToken = default) =>
+            throw new InvalidOperationException("本用例未开启联网搜索");
     }
 
     public sealed class FakeBocha(string key) : IBochaSettingsStore

@@ -8,13 +8,10 @@
 // 候选池解析：最后一条 user 消息中以「字段顺序：」结尾的表头行给出列名（以 | 分隔），其后字段数与表头一致、
 // 首列为 6 位代码的行即候选行；"-" 视为无数据。精选数量取「选出 N 支」（先 user 后 system），缺省 5，不超过候选数。
 //
-// 测试触发标记（写在最后一条 user 消息里，AI 筛选可经「自定义条件」带入）：
-//   [[tool:NAME]]      请求带有名为 NAME 的工具且对话中尚无 role=tool 消息时，回一轮 tool_calls
-//                      （finish_reason="tool_calls"，arguments={"query":标记后同一行的文字，空则默认查询}）；
-//                      有工具结果后正常作答：有候选池时 market_summary 注明已参考，无候选池时正文带上工具结果。
-//   [[garbage]]        回一段非 JSON 文字（用于触发解析失败 → 重试 → 降级为量化排序）。
-//   [[garbage-once]]   同上，但消息中含「【重试要求】」（AiPickService 的纠正重试）时正常作答（用于重试成功路径）。
-// 不带标记时从不主动调用工具（AiPickService 的 web_search 会访问真实的博查搜索）。
+// 联网搜索：请求带有 web_search 工具、对话中尚无 role=tool 消息且候选池非空时，先回一轮 tool_calls
+// （finish_reason="tool_calls"，arguments={"query","freshness":"oneDay"}）：query 取候选池出现最多的行业（至多 3 个，
+// 无行业列时取前 3 支的名称）加「板块 今日行情」。有工具结果后按候选池作答，market_summary 注明已参考联网搜索结果；
+// 无候选池时不调工具，有工具结果则正文带上工具结果。
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -28,8 +25,6 @@ public static class LlmGatewayEndpoints
 {
     /// <summary>输出 JSON 保留中文原文，便于 curl 查看。</summary>
     private static readonly JsonSerializerOptions OutputOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-
-    private const string DefaultSearchQuery = "今日A股热点板块及领涨方向";
 
     /// <summary>挂载 /llm/v1 下的 models 与 chat/completions。</summary>
     public static WebApplication MapLlmGateway(this WebApplication app)
@@ -97,33 +92,12 @@ public static class LlmGatewayEndpoints
     /// <summary>一轮回复：正文、工具调用（可空）与结束原因。</summary>
     private sealed record Reply(string? Content, JsonArray? ToolCalls, string Finish);
 
-    /// <summary>依对话内容作答：工具调用标记 → 乱码标记 → 候选池选股 → 普通回复。</summary>
+    /// <summary>依对话内容作答：无候选池 → 普通回复；可联网且尚未搜索 → 调 web_search；否则按候选池选股。</summary>
     private static Reply Answer(JsonArray messages, JsonArray? tools)
     {
         var systemText = string.Join("\n", messages.Where(m => (string?)m?["role"] == "system").Select(m => TextOf(m!["content"])));
         var userText = messages.LastOrDefault(m => (string?)m?["role"] == "user") is { } u ? TextOf(u["content"]) : string.Empty;
         var toolResults = messages.Where(m => (string?)m?["role"] == "tool").Select(m => TextOf(m!["content"])).ToList();
-
-        var toolMarker = Regex.Match(userText, @"\[\[tool:([A-Za-z0-9_\-]+)\]\]([^\r\n]*)");
-        if (toolMarker.Success && toolResults.Count == 0 && OffersTool(tools, toolMarker.Groups[1].Value))
-        {
-            var query = toolMarker.Groups[2].Value.Trim().TrimEnd('。');
-            var name = toolMarker.Groups[1].Value;
-            var call = new JsonObject
-            {
-                ["id"] = $"call_{name}_1",
-                ["type"] = "function",
-                ["function"] = new JsonObject
-                {
-                    ["name"] = name,
-                    ["arguments"] = new JsonObject { ["query"] = query.Length > 0 ? query : DefaultSearchQuery }.ToJsonString(OutputOptions),
-                },
-            };
-            return new Reply(null, new JsonArray(call), "tool_calls");
-        }
-
-        if (userText.Contains("[[garbage]]") || (userText.Contains("[[garbage-once]]") && !userText.Contains("【重试要求】")))
-            return new Reply("好的，我看了一下候选池，整体来说几支票都还行，建议多关注一下热门板块，具体就不展开了。", null, "stop");
 
         var pool = ParsePool(userText);
         if (pool.Count == 0)
@@ -132,6 +106,21 @@ public static class LlmGatewayEndpoints
                 ? "已参考工具结果：" + string.Join("\n", toolResults)
                 : "未在提示词中找到候选股票池（「字段顺序：」表头与 | 分隔的候选行），无法选股。";
             return new Reply(text, null, "stop");
+        }
+
+        if (toolResults.Count == 0 && OffersTool(tools, "web_search"))
+        {
+            var call = new JsonObject
+            {
+                ["id"] = "call_" + Guid.NewGuid().ToString("N")[..24],
+                ["type"] = "function",
+                ["function"] = new JsonObject
+                {
+                    ["name"] = "web_search",
+                    ["arguments"] = new JsonObject { ["query"] = SearchQuery(pool), ["freshness"] = "oneDay" }.ToJsonString(OutputOptions),
+                },
+            };
+            return new Reply(null, new JsonArray(call), "tool_calls");
         }
 
         var pickCount = ReadPickCount(userText) ?? ReadPickCount(systemText) ?? 5;
@@ -157,6 +146,16 @@ public static class LlmGatewayEndpoints
     /// <summary>请求的 tools 中是否有该名称的函数。</summary>
     private static bool OffersTool(JsonArray? tools, string name) =>
         tools?.Any(t => string.Equals((string?)t?["function"]?["name"], name, StringComparison.OrdinalIgnoreCase)) == true;
+
+    /// <summary>联网搜索词：候选池出现最多的行业（至多 3 个，同数按出现先后）；无行业时取前 3 支的名称。</summary>
+    private static string SearchQuery(List<PoolRow> pool)
+    {
+        var industries = pool.Select(r => r.Text("行业")).OfType<string>()
+            .GroupBy(i => i).OrderByDescending(g => g.Count()).Take(3).Select(g => g.Key).ToList();
+        return industries.Count > 0
+            ? string.Join(" ", industries) + " 板块 今日行情"
+            : string.Join(" ", pool.Take(3).Select(r => r.Text("名称") ?? r.Code)) + " 今日行情";
+    }
 
     /// <summary>读取「选出 N 支」。</summary>
     private static int? ReadPickCount(string text) =>

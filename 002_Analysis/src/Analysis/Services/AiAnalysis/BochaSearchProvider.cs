@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Analysis.Common.Core;
 using Analysis.Common.Core.Dependency;
+using Microsoft.Extensions.Configuration;
 using Serilog;
 
 namespace Analysis.Services.AiAnalysis;
@@ -12,18 +13,22 @@ namespace Analysis.Services.AiAnalysis;
 /// </summary>
 public class BochaSearchProvider : ISearchProvider, ISingletonDependency
 {
-    private const string Endpoint = "https://api.bochaai.com/v1/web-search";
+    /// <summary>博查公网地址：配置 Bocha:Endpoint 缺省或为空时使用。</summary>
+    private const string DefaultEndpoint = "https://api.bochaai.com/v1/web-search";
 
     /// <summary>每次返回条数（摘要较长，结果仍会被 AiPickService 截到 4000 字）。</summary>
     private const int ResultCount = 8;
 
     private readonly IHttpFetchService _httpFetchService;
     private readonly IBochaSettingsStore _settingsStore;
+    private readonly string _endpoint;
 
-    public BochaSearchProvider(IHttpFetchService httpFetchService, IBochaSettingsStore settingsStore)
+    public BochaSearchProvider(IHttpFetchService httpFetchService, IBochaSettingsStore settingsStore, IConfiguration configuration)
     {
         _httpFetchService = httpFetchService;
         _settingsStore = settingsStore;
+        // 搜索地址取配置 Bocha:Endpoint（如本地博查替身），未配置则走博查公网
+        _endpoint = configuration["Bocha:Endpoint"] is { } endpoint && !string.IsNullOrWhiteSpace(endpoint) ? endpoint.Trim() : DefaultEndpoint;
     }
 
     /// <param name="freshness">博查时间窗：oneDay / oneWeek / oneMonth / oneYear / noLimit</param>
@@ -34,7 +39,7 @@ public class BochaSearchProvider : ISearchProvider, ISingletonDependency
             throw new InvalidOperationException("未配置博查 API Key（AI 配置 → 搜索服务）");
 
         // 非 2xx 由 IHttpFetchService 抛 HttpRequestException（含状态码与正文片段）
-        var responseBody = await _httpFetchService.PostJsonAsync(Endpoint,
+        var responseBody = await _httpFetchService.PostJsonAsync(_endpoint,
             new { query, freshness, summary = true, count = ResultCount },
             new Dictionary<string, string> { ["Authorization"] = "Bearer " + settings.ApiKey },
             cancellationToken);
