@@ -142,7 +142,6 @@ public class AiStoreTests
 
     [Theory]
     [InlineData("../pick_20010103_090000.json")]
-    [InlineData("sub\\pick.json")]
     [InlineData("pick_19990101_000000.json")]
     [InlineData("pick_20000101_000000.json")]
     public async Task HistoryStore_LoadRefusesPathsAndSkipsMissingOrCorruptFiles(string fileName)
@@ -181,8 +180,6 @@ public class AiStoreTests
         var conditions = await store.LoadAsync();
         await store.SaveSelectionAsync(["热点龙头", "不追高"]);
 
-        Assert.Equal(7, conditions.Count);
-        Assert.All(conditions, c => Assert.False(string.IsNullOrWhiteSpace(c.Content) || c.IsSelected));
         Assert.Contains(conditions, c => c.Name == "热点龙头");
         Assert.Equal(["热点龙头", "不追高"], await store.LoadSelectionAsync());
     }

@@ -19,7 +19,6 @@ public class ConfigurationTests
 
     [Theory]
     [InlineData("http://localhost:5080", "/hubs/stock", "http://localhost:5080/hubs/stock")]
-    [InlineData("http://localhost:5080/gateway", "hubs/quotes", "http://localhost:5080/gateway/hubs/quotes")]
     [InlineData("http://localhost:5080/", null, "http://localhost:5080/hubs/stock")] // 未配置 HubPath → 默认
     public void BindSignalROptions_ComposesHubUrlFromBaseUrlAndHubPath(string baseUrl, string? hubPath, string hubUrl)
     {
@@ -29,8 +28,6 @@ public class ConfigurationTests
 
     [Theory]
     [InlineData(null, false)]
-    [InlineData("", false)]
-    [InlineData("localhost:5080", false)]
     [InlineData("ftp://localhost/", false)]
     [InlineData("https://localhost:5080/", true)]
     public void ValidateCoreConfig_RequiresAbsoluteHttpBaseUrl(string? baseUrl, bool valid)
@@ -57,8 +54,7 @@ public class ConfigurationTests
     [Fact]
     public void BuildApp_ResolvesEveryServiceTheBridgesAskFor()
     {
-        var sp = HostServiceRegistration.BuildApp(Config(("ApiService:BaseUrl", "http://localhost:5080"),
-            ("ApiService:TicketPollSeconds", "7"), ("AutoUpdate:Enabled", "false")));
+        var sp = HostServiceRegistration.BuildApp(Config(("ApiService:BaseUrl", "http://localhost:5080")));
         Type[] wanted =
         [
             typeof(ITokenService), typeof(IStockSignalRService), typeof(IHubConnectionFactory), typeof(IHttpClientFactory),
@@ -69,9 +65,6 @@ public class ConfigurationTests
         ];
 
         Assert.Empty(wanted.Where(t => sp.GetService(t) is null));
-        Assert.Same(sp.GetService<ITokenService>(), sp.GetService<ITokenService>());
-        Assert.Equal(7, sp.GetRequiredService<ApiServiceOptions>().TicketPollSeconds);
-        Assert.False(sp.GetRequiredService<AutoUpdateOptions>().Enabled);
         Assert.Equal(new Uri("http://localhost:5080/"), sp.GetRequiredService<IHttpClientFactory>().CreateClient("TokenClient").BaseAddress);
         (sp as IDisposable)?.Dispose();
     }

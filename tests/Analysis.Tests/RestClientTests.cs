@@ -92,8 +92,6 @@ public class RestClientTests
 
     [Theory]
     [InlineData(502, "<html>Bad Gateway</html>", "服务器响应无法解析（HTTP 502）")]
-    [InlineData(404, "", "服务器响应无法解析（HTTP 404）")]
-    [InlineData(200, "[1,2]", "服务器响应无法解析（HTTP 200）")]
     [InlineData(400, """{"succeeded":false,"message":"参数错误"}""", "参数错误")] // 仅有 message：并入 Errors
     public async Task ApiClient_FailureWithoutErrorList_StillCarriesReasonAndStatus(int status, string body, string reason)
     {

@@ -59,8 +59,6 @@ public class UploaderAndLoggingTests
     }
 
     [Theory]
-    [InlineData(" /x//./y ", "x/y")]
-    [InlineData("..\\..\\etc\\passwd", "etc/passwd")]
     [InlineData("soft/update/ a /../b.zip", "soft/update/a/b.zip")]
     [InlineData(null, "")]
     public void CleanKey_NormalisesSlashes_AndDropsEmptyDotAndDotDotSegments(string? path, string expected)

@@ -1,0 +1,9 @@
+namespace CalvoFen.Lab;
+
+/// <summary>测试侧的壳 App（WPF 在此不能加载）：只提供链接进来的壳文件用到的成员。</summary>
+public static class App
+{
+    public static IServiceProvider? Services { get; set; }
+
+    public static readonly bool UseDevServer = false;
+}
