@@ -164,13 +164,17 @@ public partial class App : Application
     }
 
     /// <summary>只把映像位于当前安装目录（Root）下的进程视为主程序，避免把不相关的同名进程误判为“主程序正在运行”。
-    /// 访问 MainModule.FileName 需要进程权限，无权访问时该属性会抛 Win32Exception——此处吞异常视为“无法证明是主程序”。</summary>
+    /// 访问 MainModule.FileName 需要进程权限，无权访问时该属性会抛 Win32Exception——此处吞异常视为“无法证明是主程序”。
+    /// Count（而非 Any）走完全部进程，每个进程对象用完即释放，轮询不累积句柄；Root 末尾补分隔符，名字以安装目录名开头的兄弟目录不算。</summary>
     private bool IsMainRunning() =>
-        Process.GetProcessesByName(Path.GetFileNameWithoutExtension(MainExeName)).Any(p =>
+        Process.GetProcessesByName(Path.GetFileNameWithoutExtension(MainExeName)).Count(p =>
         {
-            try { var path = p.MainModule?.FileName; return path is not null && path.StartsWith(Root, StringComparison.OrdinalIgnoreCase); }
-            catch { return false; }
-        });
+            using (p)
+            {
+                try { var path = p.MainModule?.FileName; return path is not null && path.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
+                catch { return false; }
+            }
+        }) > 0;
 
     private bool WaitMainExit(TimeSpan timeout)
     {

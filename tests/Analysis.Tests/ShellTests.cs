@@ -1,12 +1,14 @@
 using System.Text.Json;
+using Analysis.Services.AiAnalysis;
 using CalvoFen.Lab;
 using CalvoFen.Lab.Bridges;
 using CalvoFen.Lab.Services;
 using CalvoFen.Lab.Services.Update;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Analysis.Tests;
 
-/// <summary>壳的工单桥、宿主升级与前端热更：链接壳文件，经 App.Services 对接替身（共用 App 与安装目录，本类内顺序执行）。</summary>
+/// <summary>壳的工单桥、AI 筛选桥、宿主升级与前端热更：链接壳文件，经 App.Services 对接替身（共用 App 与安装目录，本类内顺序执行）。</summary>
 public class ShellTests
 {
     private static JsonElement Json(object? value) => JsonSerializer.SerializeToElement(value);
@@ -28,6 +30,31 @@ public class ShellTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => TicketBridge.HandleAsync("reply", Json(new { id, content = "" })));
         Assert.Equal("回复内容不能为空", refused.Message);
         Assert.Equal("系统维护通知", Json(await TicketBridge.BroadcastActive())[0].GetProperty("title").GetString());
+    }
+
+    [Fact]
+    public async Task AiPick_SecondRunCancelsFirst_AndOnlyTheCurrentRunEndsTheBusyState()
+    {
+        var pick = new GatedPick();
+        var settings = new SavedSettings(await AiKit.SettingsAsync());
+        await using var sp = HostKit.Build(await StandIn.BaseUrlAsync(), new HostKit.MemoryTokenStore(),
+            s => s.AddSingleton<IAiPickService>(pick).AddSingleton<ILlmUserSettingsStore>(settings));
+        App.Services = sp;
+        AiPickBridge.UpdatePlate([AiKit.Row("600001", 90)]);
+        App.Pushed.Clear();
+
+        var first = AiPickBridge.HandleAsync("run", Json(new { }));
+        await pick.FirstStarted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var second = AiPickBridge.HandleAsync("run", Json(new { }));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+
+        // 被取代的第一轮不结束忙碌态，也不向页面推 ai.done
+        Assert.True(Json(await AiPickBridge.HandleAsync("status", default)).GetProperty("running").GetBoolean());
+        Assert.DoesNotContain(App.Pushed, p => p.Channel == "ai.done");
+        pick.Release.SetResult();
+        await second;
+        Assert.False(Json(await AiPickBridge.HandleAsync("status", default)).GetProperty("running").GetBoolean());
+        Assert.Single(App.Pushed, p => p.Channel == "ai.done");
     }
 
     [Fact]
@@ -77,5 +104,30 @@ public class ShellTests
         Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "releases", "frontend", "index.html")), File.ReadAllText(Path.Combine(www, "index.html")));
         Assert.Equal("出厂页", File.ReadAllText(Path.Combine(old, "index.html")));
         Assert.Empty(Directory.GetDirectories(staging));
+    }
+
+    /// <summary>第一轮一直跑到被取消；之后的每轮等测试放行。</summary>
+    private sealed class GatedPick : IAiPickService
+    {
+        public readonly TaskCompletionSource FirstStarted = new(TaskCreationOptions.RunContinuationsAsynchronously), Release = new();
+        private int _calls;
+
+        public async Task<AiPickOutcome> RunAsync(AiPickRunOptions options, IProgress<string>? progress, CancellationToken cancellationToken = default)
+        {
+            if (Interlocked.Increment(ref _calls) == 1)
+            {
+                FirstStarted.SetResult();
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            }
+            await Release.Task.WaitAsync(cancellationToken);
+            return new AiPickOutcome { Success = true };
+        }
+    }
+
+    /// <summary>已保存的模型设置（DPAPI 存储只在 Windows 可用）。</summary>
+    private sealed class SavedSettings(LlmConnectionSettings settings) : ILlmUserSettingsStore
+    {
+        public Task<LlmConnectionSettings?> LoadAsync() => Task.FromResult<LlmConnectionSettings?>(settings);
+        public Task SaveAsync(LlmConnectionSettings value) => Task.CompletedTask;
     }
 }

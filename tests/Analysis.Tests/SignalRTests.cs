@@ -71,4 +71,39 @@ public class SignalRTests
         await renewed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(hub.IsConnectedSync);
     }
+
+    [Fact]
+    public async Task ReconnectLoop_CancelledByManualConnect_StillRunsOnNextDrop_AndReplaysSubscriptions()
+    {
+        // 自备替身：先不在线，ConnectAsync 失败后自定义重连在两次尝试之间等待
+        var server = MainServiceApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        await server.StartAsync();
+        string url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        await server.StopAsync();
+        await server.DisposeAsync();
+        await using var sp = HostKit.Build(url + "/", new HostKit.MemoryTokenStore(), ("SignalR:ReconnectBaseDelaySeconds", "3"));
+        var (access, refresh) = await StandIn.LoginAsync();
+        await sp.GetRequiredService<ITokenService>().SetTokensAsync(access, refresh);
+        var hub = sp.GetRequiredService<IStockSignalRService>();
+        await Assert.ThrowsAsync<HttpRequestException>(() => hub.ConnectAsync());
+
+        // 等待期间手动连上：取消了正在等待的重连
+        var first = MainServiceApp.Build(new[] { "--urls", url });
+        await first.StartAsync();
+        await hub.ConnectAsync();
+        await hub.SendSubscribeDynamicPlateAsync(5, 20); // 只订阅一次，不随「已连接」重发
+        bool dropped = false;
+        var renewed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var onPlate = hub.OnDynamicPlateReceived.Subscribe(_ => { if (Volatile.Read(ref dropped)) renewed.TrySetResult(); });
+
+        // 再次断线：自定义重连照常启动，连上后补发记录的连接级订阅
+        await first.StopAsync();
+        await first.DisposeAsync();
+        Volatile.Write(ref dropped, true);
+        await using var restarted = MainServiceApp.Build(new[] { "--urls", url });
+        await restarted.StartAsync();
+
+        await renewed.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        Assert.Equal(0, hub.HealthStatus.CurrentReconnectAttempt);
+    }
 }

@@ -96,6 +96,7 @@ public class UploaderAndLoggingTests
             SerilogConfig.InitializeSerilog();
             Log.Information("日志测试 {Marker} 访问 https://API.server.example/api/x", marker);
             Log.Warning("日志测试 {Marker} Hub 地址：{HubUrl}", marker, "http://api.server.example:5080/hubs/stock");
+            Log.Error(new InvalidOperationException("外层失败 " + marker, new IOException("内层失败")), "日志测试异常");
         }
         finally
         {
@@ -104,10 +105,13 @@ public class UploaderAndLoggingTests
         }
 
         var lines = Directory.GetFiles(InstallLayout.LogsDir, "log_*.txt").SelectMany(File.ReadLines).Where(l => l.Contains(marker)).ToList();
-        Assert.Equal(2, lines.Count);
+        Assert.Equal(3, lines.Count);
         Assert.Contains("[INF] 日志测试", lines[0]);
         Assert.Contains("访问 https://[server]/api/x", lines[0]);
         Assert.Contains("Hub 地址：\"http://[server]:5080/hubs/stock\"", lines[1]);
+        // 异常行保留外层与内层的消息
+        Assert.StartsWith("EXC(InvalidOperationException): System.InvalidOperationException: 外层失败 " + marker, lines[2]);
+        Assert.Contains("---> System.IO.IOException: 内层失败", lines[2]);
         Assert.All(lines, l => Assert.DoesNotContain("server.example", l, StringComparison.OrdinalIgnoreCase));
     }
 

@@ -987,14 +987,14 @@ namespace CalvoFen.Lab
             // The service is resolved lazily here as well, so quotes calls work even if
             // StartQuotesAsync never ran.
             _signalR ??= App.Services.GetService<IStockSignalRService>();
+            // 记选中股，供重连后自动重订阅（未连接时也记，连接恢复后订阅的是新选的股）
+            if (args.ValueKind == JsonValueKind.Object && method.StartsWith("subscribe") &&
+                args.TryGetProperty("code", out var cEl) && cEl.ValueKind == JsonValueKind.String)
+                _lastSelectedCode = cEl.GetString();
             // 行业流订阅/退订不要求已连接（未连接时暂存，连接恢复后补发）；start/stop 亦不要求
             if (method != "start" && method != "stop" && method != "subscribeSectorFlow" && method != "unsubscribeSectorFlow"
                 && (_signalR == null || !_signalR.IsConnectedSync))
                 return new { subscribed = false, reason = "行情流未连接" };
-            // 记选中股，供重连后自动重订阅
-            if (args.ValueKind == JsonValueKind.Object && method.StartsWith("subscribe") &&
-                args.TryGetProperty("code", out var cEl) && cEl.ValueKind == JsonValueKind.String)
-                _lastSelectedCode = cEl.GetString();
             switch (method)
             {
                 case "state":

@@ -45,7 +45,7 @@ public class AiPickHitRateCalculator : IAiPickHitRateCalculator, ITransientDepen
         {
             var req = new StockDailyKlineRequestDto
             {
-                StartDate = record.RunTime.Date,
+                StartDate = record.RunTime.Date.AddDays(-14),   // 周末/长假筛选时，筛选日之前最近一个交易日也要取到
                 EndDate = record.RunTime.Date.AddDays(20),   // 覆盖 T+1/T+5
                 SecuCodes = record.Results.Select(r => r.SecuCode).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.Ordinal).ToList(),
                 IncludeBenchmark = true,

@@ -559,7 +559,8 @@ namespace Analysis.Services.SignalR
                 return;
 
             // Only one reconnect loop may run at a time. Every path that ends the loop (onNext,
-            // onError, onCompleted) clears this flag through ResetReconnectingFlag.
+            // onError, onCompleted, or disposal of its subscription by ConnectAsync, StopAsync or
+            // the Closed event after StopAsync) clears this flag through ResetReconnectingFlag.
             lock (_reconnectLock)
             {
                 if (_isReconnecting)
@@ -571,12 +572,12 @@ namespace Analysis.Services.SignalR
             {
                 _logger.LogInformation("启动自动重连流程，最大重试：{MaxRetries}", _options.MaxReconnectRetries);
 
-                // 1. 链式取消令牌（Link）：收到 Dispose/Stop 外部令牌，立即取消内部令牌
-                var reconnectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-
+                // 1. 链式取消令牌（Link）：调用方令牌取消或订阅被释放（Dispose/Stop）都立即取消本轮重连，本轮结束即释放
                 // 2. 创建【冷观察序列】重连逻辑（Create + async/await）
-                var reconnectSequence = Observable.Create<Unit>(async (observer, ct) =>
+                var reconnectSequence = Observable.Create<Unit>(async (observer, subscriptionToken) =>
                 {
+                    using var reconnectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, subscriptionToken);
+                    var ct = reconnectCts.Token;
                     int currentAttempt = 0;
 
                     // If MaxReconnectRetries is 0 or less, the loop never runs and the sequence
@@ -655,7 +656,9 @@ namespace Analysis.Services.SignalR
                 });
 
                 // 5. 订阅流（onSuccess / onError / onCompleted）
-                var reconnectDisposableNew = reconnectSequence.Subscribe(
+                // Finally also runs when the subscription is disposed without onNext, onError or
+                // onCompleted, so a cancelled loop never leaves _isReconnecting set.
+                var reconnectDisposableNew = reconnectSequence.Finally(ResetReconnectingFlag).Subscribe(
                     onNext: _ =>
                     {
                         lock (_connectionStateLock)
@@ -667,10 +670,9 @@ namespace Analysis.Services.SignalR
                             _reconnectDisposable = null;
                             lock (_counterLock)
                                 _lastConnectedTime = DateTime.Now;
-                            // 与 ConnectAsync / Reconnected 一致推送已连接，订阅方据此重发订阅
-                            if (!_disposed)
-                                _isConnectedSubject.OnNext(true);
                         }
+                        // StartAsync 建立的是新连接，不会触发 Reconnected：按重连成功处理（推送已连接、补发连接级订阅）
+                        HandleConnectionReconnected(_hubConnection.ConnectionId);
                         ResetReconnectingFlag();
                         _logger.LogInformation("自动重连完成，连接成功");
                     },

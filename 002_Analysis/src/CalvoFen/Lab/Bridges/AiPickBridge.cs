@@ -166,7 +166,8 @@ public static class AiPickBridge
         var service = Get<IAiPickService>();
         // Swap in a fresh token source before cancelling the old one, so a second start cancels
         // the run still in flight and each run gets its own token.
-        var previousCts = Interlocked.Exchange(ref _runCts, new CancellationTokenSource());
+        var runCts = new CancellationTokenSource();
+        var previousCts = Interlocked.Exchange(ref _runCts, runCts);
         if (previousCts != null && !previousCts.IsCancellationRequested)
         {
             try { previousCts.Cancel(); }
@@ -194,7 +195,7 @@ public static class AiPickBridge
                 PlateFilterMin = filterMin,
                 PlateFilterMax = filterMax,
                 PlateFilterYesterdayMax = filterYesterdayMax
-            }, progress, _runCts!.Token);
+            }, progress, runCts.Token);
             // 跑完自动把用到的模板置顶（LastUsedAt/UseCount+1 → 下次排在最前）
             if (templateId is not null) _ = TouchTemplateSafeAsync(templateId);
             Log.Information("AI 筛选完成：{PickCount} 支入选（降级={Degraded}，耗时 {Ms}ms）",
@@ -205,14 +206,15 @@ public static class AiPickBridge
         catch (Exception ex)
         {
             // Failure, cancellation included, also pushes ai.done with failed=true so the page can
-            // leave its busy state. The exception still reaches the caller.
-            App.PushAll("ai.done", new { failed = true, message = ex.Message });
+            // leave its busy state, unless a newer run has replaced this one and is still going.
+            // The exception still reaches the caller.
+            if (_runCts == runCts) App.PushAll("ai.done", new { failed = true, message = ex.Message });
             throw;
         }
         finally
         {
-            // Cleared on success and on failure alike.
-            _runBusy = false;
+            // Cleared on success and on failure alike, but only by the run that is still current.
+            if (_runCts == runCts) _runBusy = false;
         }
     }
 

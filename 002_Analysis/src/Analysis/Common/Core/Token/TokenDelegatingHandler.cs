@@ -73,7 +73,8 @@ namespace Analysis.Common.Core.Token
                     // There is exactly one retry. A 401 from the retried request is returned as it
                     // is, with no loop.
                     _logger.LogWarning("[Token拦截器] 请求返回401未授权，触发Token刷新重试逻辑 | 地址：{RequestUrl}", requestUrl);
-                    // 5. 重新获取(保证重试时拿到最新Token)+克隆请求重试
+                    // 5. 重新获取(保证重试时拿到最新Token)+克隆请求重试；首个401响应不再返回，先释放
+                    response.Dispose();
                     response = await Handle401RetryAsync(request, currentToken, cancellationToken);
                 }
 
@@ -145,19 +146,16 @@ namespace Analysis.Common.Core.Token
             }
             catch (OperationCanceledException)
             {
-                // Unlike the first send, cancellation during the retry is not rethrown; it becomes
-                // a 401 response.
+                // As on the first send, cancellation during the retry is rethrown unchanged.
                 _logger.LogInformation("[Token拦截器] 401重试被取消 | 地址:{Url}",requestUrl);
-                // 取消时返回401响应
-                return CreateUnauthorizedResponse(originalRequest);
+                throw;
             }
             catch (Exception ex)
             {
-                // Any failure in the retry, including a failed refresh, is reported as a 401 so
-                // callers only have to handle one status.
+                // As on the first send, a failure in the retry (network, body, refresh) is rethrown
+                // with its cause instead of being reported as a made-up 401.
                 _logger.LogError(ex, "[Token拦截器] 401重试异常 | 地址:{Url}",requestUrl);
-                // 异常时返回401响应，避免上层崩溃
-                return CreateUnauthorizedResponse(originalRequest);
+                throw;
             }
             finally
             {

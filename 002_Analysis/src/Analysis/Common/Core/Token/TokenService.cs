@@ -234,9 +234,9 @@ namespace Analysis.Common.Core.Token
 
             // 2. 并更新两中令牌（含内存 + 本地持久化存储）
             _accessToken = accessToken;
-            // A null or blank refresh token empties the in-memory copy, but the saved file is left
-            // untouched (see below), so a restart reloads the previous one.
-            _refreshToken = refreshToken ?? string.Empty;
+            // A null or blank refresh token keeps the current one, in memory as on disk (the saved
+            // file is left untouched, see below).
+            _refreshToken = string.IsNullOrWhiteSpace(refreshToken) ? _refreshToken : refreshToken;
 
             // 3. 异步持久化保存
             await _tokenStore.SaveAccessTokenAsync(accessToken);
