@@ -63,7 +63,7 @@ public class AiStoreTests
         if (daysAfter == 0)
         {
             Assert.Null(record.HitStats);
-            Assert.Equal("等待 T+1", AiPickHistoryStore.BuildT5SummaryText(record));
+            Assert.Equal("等待 T+1", AiPickHistoryStore.BuildHitSummaryText(record));
             return;
         }
         Assert.Equal(Day0.Date.AddDays(1), record.T1Date);
@@ -101,7 +101,7 @@ public class AiStoreTests
 
         Assert.Null(record.HitStats);
         Assert.Equal(0, record.StatsVersion);
-        Assert.Equal("未统计", AiPickHistoryStore.BuildT5SummaryText(record));
+        Assert.Equal("未统计", AiPickHistoryStore.BuildHitSummaryText(record));
     }
 
     [Theory]
@@ -116,7 +116,7 @@ public class AiStoreTests
         record.T5Date = t5Dated ? Day0.AddDays(5) : null;
         record.HitStats = [new() { T1ReturnPct = t1, T5ReturnPct = t5 }, new() { T1ReturnPct = t1 }];
 
-        Assert.Equal(expected, AiPickHistoryStore.BuildT5SummaryText(record));
+        Assert.Equal(expected, AiPickHistoryStore.BuildHitSummaryText(record));
     }
 
     [Fact]

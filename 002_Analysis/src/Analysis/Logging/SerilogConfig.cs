@@ -56,7 +56,7 @@ namespace Analysis.Logging
                         // .NET 框架内部器名/生成器/构造函数噪声行，整行丢弃（语句级，日志内部使用）；
                         // 框架名只按栈帧（at ...）丢弃：异常头行（含内层 ---> 类型: 消息）带命名空间也保留，否则丢掉异常消息
                         if ((l.TrimStart().StartsWith("at ") && (l.Contains("System.") || l.Contains("Microsoft.")))
-                            || l.Contains("[<Main>") || l.Contains(".cctor>") || l.Contains(".ctor(") || l.Contains("取消')").ToString() == "True")
+                            || l.Contains("[<Main>") || l.Contains(".cctor>") || l.Contains(".ctor(") || l.Contains("取消')"))
                             continue;
                         var c = l.Trim()
                                  .Replace("removed ", "").Replace("static ", "").Replace("private ", "")

@@ -68,7 +68,7 @@ public class AiPickHistoryStore : IAiPickHistoryStore, ISingletonDependency
                     Model = record.Model,
                     Degraded = record.Degraded,
                     PickCount = record.Results.Count,
-                    HitSummaryText = BuildT5SummaryText(record)
+                    HitSummaryText = BuildHitSummaryText(record)
                 });
             }
             catch (Exception ex)
@@ -150,11 +150,11 @@ public class AiPickHistoryStore : IAiPickHistoryStore, ISingletonDependency
     }
 
     /// <summary>构建历史列表的 T1 / T5 平均收益摘要文本</summary>
-    public static string BuildT5SummaryText(AiPickRunRecord record)
+    public static string BuildHitSummaryText(AiPickRunRecord record)
     {
-        // StatsVersion 2 with no stats yet reads "等待 T+1"; any other version reads "未统计".
+        // StatsVersionCurrent with no stats yet reads "等待 T+1"; any other version reads "未统计".
         if (record.HitStats == null)
-            return record.StatsVersion == 2 ? "等待 T+1" : "未统计";
+            return record.StatsVersion == AiPickHitRateCalculator.StatsVersionCurrent ? "等待 T+1" : "未统计";
 
         var t1Returns = record.HitStats.Where(s => s.T1ReturnPct.HasValue).Select(s => s.T1ReturnPct!.Value).ToList();
         var t5Returns = record.HitStats.Where(s => s.T5ReturnPct.HasValue).Select(s => s.T5ReturnPct!.Value).ToList();

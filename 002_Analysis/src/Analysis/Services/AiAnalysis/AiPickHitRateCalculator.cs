@@ -96,24 +96,24 @@ public class AiPickHitRateCalculator : IAiPickHitRateCalculator, ITransientDepen
                 .GroupBy(k => k.Code.Substring(0, 6))
                 .ToDictionary(g => g.Key, g => g.OrderBy(k => k.TradeDate).ToList());
             var stats = new List<AiPickHitStat>();
-            foreach (var kv in record.Results)
+            foreach (var pick in record.Results)
             {
                 // Bars are grouped by their first six characters and each pick looks up the same
                 // prefix. Bars with codes under six characters are dropped, so a pick with a
                 // shorter code never finds bars.
-                var code6 = kv.SecuCode.Length >= 6 ? kv.SecuCode.Substring(0, 6) : kv.SecuCode;
+                var code6 = pick.SecuCode.Length >= 6 ? pick.SecuCode.Substring(0, 6) : pick.SecuCode;
                 // A pick with no bars still gets a row, with null closes and null returns.
-                var k = byCode.TryGetValue(code6, out var ks) ? ks : new List<StockDailyKlineDto>();
-                var priceAtPick = k.Where(x => x.TradeDate.Date <= record.RunTime.Date).OrderByDescending(x => x.TradeDate).FirstOrDefault();
-                var s1 = k.FirstOrDefault(x => x.TradeDate.Date == t1Date);
-                var s5 = t5Date is null ? null : k.FirstOrDefault(x => x.TradeDate.Date == t5Date.Value);
+                var bars = byCode.TryGetValue(code6, out var ks) ? ks : new List<StockDailyKlineDto>();
+                var pickDayBar = bars.Where(x => x.TradeDate.Date <= record.RunTime.Date).OrderByDescending(x => x.TradeDate).FirstOrDefault();
+                var s1 = bars.FirstOrDefault(x => x.TradeDate.Date == t1Date);
+                var s5 = t5Date is null ? null : bars.FirstOrDefault(x => x.TradeDate.Date == t5Date.Value);
                 // 口径 v2「选中即买入」：买入价 = PriceAtPick（为 0 的旧数据回退筛选日收盘）
-                var buyPrice = kv.PriceAtPick > 0 ? kv.PriceAtPick : (priceAtPick is { Close: > 0 } ? priceAtPick.Close : (double?)null);
+                var buyPrice = pick.PriceAtPick > 0 ? pick.PriceAtPick : (pickDayBar is { Close: > 0 } ? pickDayBar.Close : (double?)null);
 
                 stats.Add(new AiPickHitStat
                 {
-                    SecuCode = kv.SecuCode,
-                    NameAbbr = kv.NameAbbr,
+                    SecuCode = pick.SecuCode,
+                    NameAbbr = pick.NameAbbr,
                     BuyPrice = buyPrice,
                     T1Close = s1 is { Close: > 0 } ? s1.Close : (double?)null,
                     T5Close = s5 is { Close: > 0 } ? s5.Close : (double?)null,

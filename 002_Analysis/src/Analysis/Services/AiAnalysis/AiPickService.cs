@@ -214,11 +214,11 @@ public class AiPickService : IAiPickService, ITransientDependency
         }
 
         // 候选数据源：按评分取前 N 只
-        var biddingTopN = Math.Max(1, options.TopN);
+        var topN = Math.Max(1, options.TopN);
         // A TopN of zero or below still takes one row.
         var sourceRows = options.PlateStocks
             .OrderByDescending(x => x.Score)
-            .Take(biddingTopN)
+            .Take(topN)
             .ToList();
 
         // 手动量化硬过滤：主观预测不可量化，改由本地客观指标过滤
@@ -786,7 +786,6 @@ public class AiPickService : IAiPickService, ITransientDependency
         // from a dictionary keyed by normalized code.
         var candidateByCode = pool.ToDictionary(x => x.SecuCode, x => x);
         var candidateNameByCode = pool.ToDictionary(x => x.SecuCode, x => x.NameAbbr);
-        var candidateByCodeMap = pool.ToDictionary(x => x.SecuCode, x => x);
         var validResults = new List<AiPickResult>();
         var invalidCodes = new List<string>();
         foreach (var pick in parsed.Picks)
@@ -800,7 +799,7 @@ public class AiPickService : IAiPickService, ITransientDependency
                 invalidCodes.Add(pick.SecuCode ?? "(空)");
                 continue; // 剔除候选池之外的代码（大模型幻觉防御）
             }
-            var candidate = candidateByCodeMap[code];
+            var candidate = candidateByCode[code];
             validResults.Add(new AiPickResult
             {
                 Rank = 0, // 后续按顺序重新编号
