@@ -21,7 +21,7 @@ public class SignalRTests
 
         await hub.ConnectAsync();
         Assert.True(hub.IsConnectedSync);
-        await hub.SendSubscribeDynamicPlateAsync(topN: 5, MaxChangeRate: 20);
+        await hub.SendSubscribeDynamicPlateAsync(topN: 5, maxChangeRate: 20);
         var plate = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await hub.StopAsync();
 

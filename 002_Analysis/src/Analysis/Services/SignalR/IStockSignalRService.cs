@@ -190,9 +190,9 @@ public interface IStockSignalRService : IDisposable, IAsyncDisposable
     /// 订阅动态板块信息
     /// </summary>
     /// <param name="topN">返回板块数量</param>
-    /// <param name="MaxChangeRate">最高+x%用于筛选</param>
+    /// <param name="maxChangeRate">最高+x%用于筛选</param>
     /// <param name="cancellationToken">取消令牌</param>
-    Task SendSubscribeDynamicPlateAsync(int topN, int MaxChangeRate, CancellationToken cancellationToken = default);
+    Task SendSubscribeDynamicPlateAsync(int topN, int maxChangeRate, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -172,14 +172,14 @@ namespace Analysis.Services.SignalR
             }
             _logger.LogInformation("Hub 地址修改完成，新地址：{NewUrl}", newHubUrl);
         }
-        #region 演示接口实现（完全匹配需求）
-        // 1. 连接状态（Rx）
+        #region 连接状态与推送数据流
+        // 连接状态（Rx）
         public IObservable<bool> IsConnected => ObserveOnMainThread(_isConnectedSubject.AsObservable());
 
-        // 2. 连接错误（Rx）
+        // 连接错误（Rx）
         public IObservable<Exception> OnConnectionError => ObserveOnMainThread(_onConnectionErrorSubject.AsObservable());
 
-        // 3️⃣ 强类型业务流
+        // 强类型业务流
 
         /// <summary>
         /// 接收股票核心数据 → 通过 MessageBus 获取 MainService 广播流
@@ -881,7 +881,7 @@ namespace Analysis.Services.SignalR
                 throw;
             }
         }
-        #region 订阅/取消订阅（完全满足匹配最新 Hub 方法 + 语法无报错）
+        #region 订阅/取消订阅（连接级 / 用户级 Hub 调用）
         /// <summary>
         /// 连接级别 - 订阅（组QPS限流 + 推送模式 + 自动重连恢复）
         /// </summary>
@@ -890,7 +890,7 @@ namespace Analysis.Services.SignalR
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                // 匹配新 Hub：订阅参数 3个（字符串 + bool + 取消令牌）
+                // 订阅参数 3个（字符串 + bool + 取消令牌）
                 await _hubConnection.SendAsync("Subscribe", subscriptionKey, cancelExisting, cancellationToken)
                     .ConfigureAwait(false);
                 // The key is recorded only after the send succeeds, so a failed subscribe is never
@@ -910,7 +910,7 @@ namespace Analysis.Services.SignalR
             }
         }
         /// <summary>
-        /// 连接级别 - 取消订阅（优化：无异常伪装，直接抛出）
+        /// 连接级别 - 取消订阅（未连接时直接抛出）
         /// </summary>
         private async Task UnSubscribeAsync(string subscriptionKey, CancellationToken cancellationToken = default)
         {
@@ -954,7 +954,7 @@ namespace Analysis.Services.SignalR
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                // 匹配新 Hub：只传订阅字符串
+                // 只传订阅字符串
                 await _hubConnection.SendAsync("SubscribeForUser", subscriptionKey, cancellationToken)
                     .ConfigureAwait(false);
                 _logger.LogInformation("用户订阅成功 {Code}", subscriptionKey);
@@ -971,7 +971,7 @@ namespace Analysis.Services.SignalR
             }
         }
         /// <summary>
-        /// 用户级别 - 取消订阅（优化）
+        /// 用户级别 - 取消订阅
         /// </summary>
         private async Task UnSubscribeForUserAsync(string subscriptionKey, CancellationToken cancellationToken = default)
         {
@@ -980,7 +980,7 @@ namespace Analysis.Services.SignalR
                 if (IsConnectedSync)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    // 匹配新 Hub：只传订阅字符串
+                    // 只传订阅字符串
                     await _hubConnection.SendAsync("UnsubscribeForUser", subscriptionKey, cancellationToken)
                         .ConfigureAwait(false);
                     _logger.LogInformation("用户取消订阅成功 {Code}", subscriptionKey);
@@ -1003,18 +1003,18 @@ namespace Analysis.Services.SignalR
         }
         #endregion
 
-        #region 演示接口完整实现（无语法错误+匹配需求）
+        #region IStockSignalRService 订阅方法实现
         public async Task SendSubscribeStockAsync(string stockCode, CancellationToken cancellationToken = default)
         {
             // Stock quotes use the user-level hub method and are not recorded for replay after a
             // reconnect.
             var key = SubscriptionTopics.KeyForStock(stockCode);
-            await SubscribeForUserAsync(key, cancellationToken);// ✅ 简洁无冗余
+            await SubscribeForUserAsync(key, cancellationToken);
         }
         public async Task SendUnSubscribeStockAsync(string stockCode, CancellationToken cancellationToken = default)
         {
             var key = SubscriptionTopics.KeyForStock(stockCode);
-            await UnSubscribeForUserAsync(key, cancellationToken);// ✅ 简洁无冗余
+            await UnSubscribeForUserAsync(key, cancellationToken);
         }
         /// <summary>
         /// 订阅股票详细数据（涨停封板、换手率、成交额等）
@@ -1022,7 +1022,7 @@ namespace Analysis.Services.SignalR
         public async Task SendSubscribeStockDetailAsync(string stockCode, CancellationToken cancellationToken = default)
         {
             var key = SubscriptionTopics.KeyForStockBasic(stockCode);
-            await SubscribeForUserAsync(key, cancellationToken); // ✅ 使用新的 Hub 方法
+            await SubscribeForUserAsync(key, cancellationToken);
         }
         /// <summary>
         /// 取消订阅股票详细数据
@@ -1077,7 +1077,7 @@ namespace Analysis.Services.SignalR
         /// </summary>
         public async Task SendUnSubscribeSectorFundFlowAsync(CancellationToken cancellationToken = default)
         {
-            var key = SubscriptionTopics.KeyForSectorFundFlow(); // ✅ 使用明确key，避免“空方法重载”
+            var key = SubscriptionTopics.KeyForSectorFundFlow();
             await UnSubscribeAsync(key, cancellationToken);
         }
 
