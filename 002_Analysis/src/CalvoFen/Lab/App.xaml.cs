@@ -18,21 +18,21 @@ using Serilog;
 namespace CalvoFen.Lab;
 
 /// <summary>
-/// 壳宿主（D3）：WebView2 外壳 + 依赖注入控制器，替代 WPF 原生 UI。
+/// 壳宿主：WebView2 外壳 + 依赖注入控制器，替代 WPF 原生 UI。
 /// 进程级服务锚定 App；每个窗口（MainWindow）独立承载一个 WebView2，
 /// 通过 <see cref="LiveWindows"/> 集合经 <see cref="PushAll"/> 向全部壳实例推主题等进程级事件。
 /// WebView2 UserDataFolder 单例（LocalAppData/CalvoFen/WebView2）。
 /// </summary>
 public partial class App : System.Windows.Application
 {
-    /// <summary>REVIEW-4 #27：环境创建的异步互斥。</summary>
+    /// <summary>环境创建的异步互斥。</summary>
     private static readonly SemaphoreSlim _envLock = new(1, 1);
     private static CoreWebView2Environment? _environment;
     public static readonly bool UseDevServer = false; // 生产：assets/ boundary
 
     public static IServiceProvider? Services { get; private set; }
 
-    /// <summary>REVIEW-4 #26：启动登录态恢复 = 启动序列中「必要先完成」的异步任务，由壳窗口 await，完成前显示启动页（严禁 fire-and-forget 后先渲染登录页）。</summary>
+    /// <summary>启动登录态恢复 = 启动序列中「必要先完成」的异步任务，由壳窗口 await，完成前显示启动页（严禁 fire-and-forget 后先渲染登录页）。</summary>
     public static Task LoginRestoreTask { get; private set; } = Task.CompletedTask;
 
     /// <summary>当前 WebView2 UserDataFolder（壳 + Preview 彩蛋独立运行环境共用）。</summary>
@@ -74,10 +74,10 @@ public partial class App : System.Windows.Application
         };
 
         var config = ConfigurationSetup.BuildConfiguration();
-        // REVIEW-4 #22：壳是真启动入口 —— 编排前先校验「核心必需配置」，缺失 → 快速失败记日志（不在缺 BaseUrl 时进 WebView2）
+        // 壳是真启动入口 —— 编排前先校验「核心必需配置」，缺失 → 快速失败记日志（不在缺 BaseUrl 时进 WebView2）
         ConfigurationSetup.ValidateCoreConfig(config);
 
-        // REVIEW-4 #23：壳是真启动入口 —— 始终经 HostServiceRegistration 编排（含可选 host 块，由 IsHostConfigured 门控）
+        // 壳是真启动入口 —— 始终经 HostServiceRegistration 编排（含可选 host 块，由 IsHostConfigured 门控）
         Services = HostServiceRegistration.BuildApp(config);
         Log.Information("✅ 宿主启动编排完成");
         // 前端热更新：配置注入必须在 Resources/Services 就绪后立即做，先于任何首屏 Bridge 调用
@@ -90,8 +90,8 @@ public partial class App : System.Windows.Application
         // 壳 WebView2 独立用户数据目录，需独立解析壳账号 Preferences.Theme，避免重启后前端 light、壳 dark 漂移。
         IsDarkChrome = ReadSavedThemeIsDark();
 
-        // ★ 启动登录态恢复（REVIEW-4 #26 纠偏：paperTrader "自动登录"未兑现）—— 实例 token 落盘且刷新成功则自动登录、仅失效时才要求重新登录。
-        // 恢复任务交由壳窗口（WebShellWindow.ShowWindow）await，完成前显示启动页、严禁 fire-and-forget 后先渲染登录页
+        // ★ 启动登录态恢复 —— 实例 token 落盘且刷新成功则自动登录、仅失效时才要求重新登录。
+        // 恢复任务交由壳窗口（MainWindow）await，完成前显示启动页、严禁 fire-and-forget 后先渲染登录页
         LoginRestoreTask = RestoreLoginStateAsync();
     }
 
@@ -155,7 +155,7 @@ public partial class App : System.Windows.Application
         }
     }
 
-    /// <summary>启动登录态恢复（REVIEW-4 #26 纠偏：paperTrader "自动登录"语义）。
+    /// <summary>启动登录态恢复（"自动登录"语义）。
     /// 经 LoadOrGenerateDeviceIdAsync 取落盘凭据，再调 GetAccessTokenAsync(forceRefresh:true)
     /// 以 refresh_token 换新 access_token。
     /// refresh 仍有效 → 自动登录；refresh 失效 → GetAccessTokenAsync 返回空串，
@@ -232,11 +232,11 @@ public partial class App : System.Windows.Application
     /// </summary>
     public static void UnregisterWindow(long id) => LiveWindows.TryRemove(id, out _);
 
-    /// <summary>切换 Chrome 主题：更新窗口字段并广播全部壳实例 + 持久化登录页键（#18 预启动态恢复）。</summary>
+    /// <summary>切换 Chrome 主题：更新窗口字段并广播全部壳实例 + 持久化登录页键（预启动态恢复）。</summary>
     public static void SetChromeTheme(bool dark)
     {
         IsDarkChrome = dark;
-        // #18：持久化 CredentialsBridge.ThemeKey → 下次启动登录页恢复用户曾选的亮/暗
+        // 持久化 CredentialsBridge.ThemeKey → 下次启动登录页恢复用户曾选的亮/暗
         // （由壳调用，避免 Bridges 反向依赖壳类型引发循环）
         CalvoFen.Lab.Bridges.CredentialsBridge.SetThemeAsync(dark ? "dark" : "light");
         foreach (var win in LiveWindows.Values)

@@ -57,7 +57,7 @@ namespace CalvoFen.Lab
         private IStockSignalRService? _signalR;
         private ITokenService? _tokenService;
         // 各路推送源只接入一次（重连时整体重发订阅）
-        private int _dynamicFeedHooked;
+        private int _feedsHooked;
         // 当前选中股票代码（重连时自动重发四路订阅；未选则跳过）
         private string? _lastSelectedCode;
         // 任一行业资金子窗口打开中 → 重连时自动重发行业流订阅
@@ -173,8 +173,7 @@ namespace CalvoFen.Lab
             try
             {
                 Log.Information("初始化开始");
-                var envTask = App.GetEnvironmentAsync();
-                var env = await envTask;
+                var env = await App.GetEnvironmentAsync();
                 Log.Information("环境获取成功");
                 // CoreWebView2 is null until this completes. Everything below that touches
                 // Web.CoreWebView2 depends on this ordering.
@@ -199,7 +198,7 @@ namespace CalvoFen.Lab
                 Web.CoreWebView2.NavigationCompleted += OnWebNavigationCompleted;
 
                 var route = _childRoute ?? "/";   // 子窗口直载其路由
-                _lastNavUri = $"{(UseDevServer ? DevUrl : "https://app.local/index.html")}?theme={(App.IsDarkChrome ? "dark" : "light")}#{route}";
+                _lastNavUri = $"{(UseDevServer ? DevUrl : $"https://{AppHost}/index.html")}?theme={(App.IsDarkChrome ? "dark" : "light")}#{route}";
 
                 // 生产：本地构建产物映射到虚拟主机 app.local
                 if (!UseDevServer)
@@ -403,15 +402,15 @@ namespace CalvoFen.Lab
                 // Waits for startup login restore first. If no access token exists yet, it polls
                 // once a second for up to 10 tries (about 10 s) before treating the user as logged
                 // out and returning false.
-                var cur1 = await _tokenService?.GetAccessTokenAsync(false)!;
-                if (string.IsNullOrEmpty(cur1))
+                var accessToken = await _tokenService?.GetAccessTokenAsync(false)!;
+                if (string.IsNullOrEmpty(accessToken))
                 {
-                    for (int i = 0; i < 10 && string.IsNullOrEmpty(cur1); i++)
+                    for (int i = 0; i < 10 && string.IsNullOrEmpty(accessToken); i++)
                     {
                         await Task.Delay(1000);
-                        cur1 = await _tokenService?.GetAccessTokenAsync(false)!;
+                        accessToken = await _tokenService?.GetAccessTokenAsync(false)!;
                     }
-                    if (string.IsNullOrEmpty(cur1))
+                    if (string.IsNullOrEmpty(accessToken))
                     {
                         Log.Information("Token 为空（真未登录），行情流未启动——登录后自动重试");
                         return false;
@@ -428,7 +427,7 @@ namespace CalvoFen.Lab
                 Log.Information("SignalR 连接成功");
 
                 // 各路推送只接入一次（StartQuotesAsync 可能重入）
-                if (Interlocked.Exchange(ref _dynamicFeedHooked, 1) == 0)
+                if (Interlocked.Exchange(ref _feedsHooked, 1) == 0)
                 {
                     // 重连 → 自动重发全部订阅
                     Observable.DistinctUntilChanged(_signalR.IsConnected)
@@ -689,16 +688,16 @@ namespace CalvoFen.Lab
             // The body is parsed whatever the HTTP status. A non-2xx response that still carries
             // the envelope surfaces the server's Message to the user, and anything else fails as a
             // format error.
-            var main = JsonSerializer.Deserialize<ResponseDto<LoginOrRefreshTokenResponseDto>>(body, JsonOpts);
-            if (main?.Data == null)
+            var result = JsonSerializer.Deserialize<ResponseDto<LoginOrRefreshTokenResponseDto>>(body, JsonOpts);
+            if (result?.Data == null)
                 throw new InvalidOperationException("服务端返回数据格式异常");
-            if (!main.Data.Succeeded)
-                throw new InvalidOperationException(main.Data.Message ?? "登录失败，请稍后重试");
-            if (string.IsNullOrWhiteSpace(main.Data.AccessToken) || string.IsNullOrWhiteSpace(main.Data.RefreshToken))
-                throw new InvalidOperationException(main.Data.Message ?? "Token 获取失败，请联系管理员");
+            if (!result.Data.Succeeded)
+                throw new InvalidOperationException(result.Data.Message ?? "登录失败，请稍后重试");
+            if (string.IsNullOrWhiteSpace(result.Data.AccessToken) || string.IsNullOrWhiteSpace(result.Data.RefreshToken))
+                throw new InvalidOperationException(result.Data.Message ?? "Token 获取失败，请联系管理员");
 
-            await _tokenService.SetTokensAsync(main.Data.AccessToken, main.Data.RefreshToken);
-            Log.Information("登录成功，用户名：{UserName}，Token过期分钟：{Minutes}", userName, main.Data.AccessTokenExpireMinutes);
+            await _tokenService.SetTokensAsync(result.Data.AccessToken, result.Data.RefreshToken);
+            Log.Information("登录成功，用户名：{UserName}，Token过期分钟：{Minutes}", userName, result.Data.AccessTokenExpireMinutes);
             // The result of StartQuotesAsync is not checked. Login still reports success if the
             // quote stream fails to start.
             await StartQuotesAsync();
@@ -1120,7 +1119,7 @@ namespace CalvoFen.Lab
         {
             // Child windows are found through the App registry. A window becomes findable only
             // after its InitAsync reaches RegisterWindow.
-            var existing = App.LiveWindows.Values.OfType<MainWindow>().FirstOrDefault(w => w._isChild && w._childRoute == route);
+            var existing = App.LiveWindows.Values.FirstOrDefault(w => w._isChild && w._childRoute == route);
             if (existing != null)
             {
                 if (existing.WindowState == WindowState.Minimized) existing.WindowState = WindowState.Normal;
