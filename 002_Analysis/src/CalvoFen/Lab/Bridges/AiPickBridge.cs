@@ -307,9 +307,9 @@ public static class AiPickBridge
             try { t = JsonSerializer.Deserialize<FreeTextTemplate>(item.GetRawText(), TemplateJsonOpts); }
             catch { skipped++; continue; }
             if (t is null || string.IsNullOrWhiteSpace(t.Name) || string.IsNullOrWhiteSpace(t.Content)) { skipped++; continue; }
-            // A duplicate is one with the same Id or the same Qt fingerprint. Only a name clash
+            // A duplicate is one with the same Id or the same template fingerprint. Only a name clash
             // with different content is kept, renamed with the suffix.
-            if (all.Any(x => x.Id == t.Id) || all.Any(x => Qt(x) == Qt(t))) { skipped++; continue; }
+            if (all.Any(x => x.Id == t.Id) || all.Any(x => TemplateFingerprint(x) == TemplateFingerprint(t))) { skipped++; continue; }
             if (all.Any(x => x.Name == t.Name)) t.Name += " (导入)";
             all.Add(t);
             added++;
@@ -324,7 +324,7 @@ public static class AiPickBridge
     /// The fingerprint is trimmed content plus condition names in their stored order. Content "
     /// abc " with conditions [A, B] gives "abc|A|B", and [B, A] counts as different.
     /// </summary>
-    internal static string Qt(FreeTextTemplate x)
+    internal static string TemplateFingerprint(FreeTextTemplate x)
         => x.Content.Trim() + "|" + string.Join("|", x.ConditionNames ?? new List<string>());
 
     private static async Task<object> DeleteTemplateAsync(JsonElement args)

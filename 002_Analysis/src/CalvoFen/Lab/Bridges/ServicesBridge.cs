@@ -232,7 +232,7 @@ public static class ServicesBridge
 
         // Runs with HitStats but no T1Date are neither grouped nor counted in uncomputed below,
         // which only counts null HitStats.
-        var flattened = records
+        var groups = records
             .Where(r => r.HitStats != null && r.T1Date != null)
             .GroupBy(r => string.IsNullOrWhiteSpace(r.FreeTextTemplateName) ? "未使用模板" : r.FreeTextTemplateName)
             .Select(g =>
@@ -260,7 +260,7 @@ public static class ServicesBridge
         // Ranking uses the unrounded avgT1Value so that groups equal after rounding still order
         // correctly. OrderByDescending is stable, so on a tie the group with more runs, from the
         // earlier sort, wins.
-        var best = flattened
+        var best = groups
             .Where(g => g.runCount >= 2 && g.avgT1Value.HasValue)
             .OrderByDescending(g => g.avgT1Value)
             .FirstOrDefault();
@@ -271,7 +271,7 @@ public static class ServicesBridge
 
         return new
         {
-            groups = flattened,
+            groups,
             bestText,
             uncomputed = records.Count(r => r.HitStats == null)
         };
@@ -288,7 +288,7 @@ public static class ServicesBridge
         var store = App.Services.GetService<IAiPickHistoryStore>() ?? throw new InvalidOperationException("IAiPickHistoryStore 未注册");
 
         var list = await store.ListRecentAsync(90);
-        var dailyMean = new Dictionary<string, double>();
+        var dailySum = new Dictionary<string, double>();
         var dailyCount = new Dictionary<string, int>();
 
         foreach (var entry in list)
@@ -301,13 +301,13 @@ public static class ServicesBridge
             var dayKey = loaded!.RunTime.ToString("yyyy-MM-dd");
             // Unlike the template groups, a day's value is the mean of per-run means, so run size
             // carries no weight. Run means of 2.0 (10 stocks) and 4.0 (1 stock) give 3.00.
-            dailyMean[dayKey] = dailyMean.GetValueOrDefault(dayKey) + t1.Average();
+            dailySum[dayKey] = dailySum.GetValueOrDefault(dayKey) + t1.Average();
             dailyCount[dayKey] = dailyCount.GetValueOrDefault(dayKey) + 1;
         }
 
-        // Every key in dailyMean was counted at least once, so the Max guard never changes the
+        // Every key in dailySum was counted at least once, so the Max guard never changes the
         // divisor.
-        return dailyMean.ToDictionary(kv => kv.Key, kv => Math.Round(kv.Value / Math.Max(1, dailyCount[kv.Key]), 2));
+        return dailySum.ToDictionary(kv => kv.Key, kv => Math.Round(kv.Value / Math.Max(1, dailyCount[kv.Key]), 2));
     }
 
     #region 自选股管理
@@ -329,10 +329,10 @@ public static class ServicesBridge
             {
                 Code = args.GetProperty("code").GetString() ?? "",
                 NameAbbr = args.TryGetProperty("nameAbbr", out var n) ? n.GetString() : null,
-                Memo = args.TryGetProperty("memo", out var m2) && m2.ValueKind == JsonValueKind.String ? m2.GetString() : null
+                Memo = args.TryGetProperty("memo", out var memoEl) && memoEl.ValueKind == JsonValueKind.String ? memoEl.GetString() : null
             }),
             "batchAdd" => await client.BatchAddAsync(new BatchAddWatchlistRequest { Items = ReadWatchlistItems(args) }),
-            "batchRemove" => await client.BatchRemoveAsync(new BatchRemoveWatchlistRequest { Codes = ReadStringArrayCase(args, "codes") }),
+            "batchRemove" => await client.BatchRemoveAsync(new BatchRemoveWatchlistRequest { Codes = ReadNonBlankStringArray(args, "codes") }),
             "remove" => await client.RemoveAsync(args.GetProperty("code").GetString() ?? ""),
             "update" => await client.UpdateAsync(new UpdateWatchlistRequest
             {
@@ -372,9 +372,9 @@ public static class ServicesBridge
     }
 
     /// <summary>
-    /// ReadStringArrayCase：从指定属性名读取字符串数组元素，跳过空白项。
+    /// ReadNonBlankStringArray：从指定属性名读取字符串数组元素，跳过空白项。
     /// </summary>
-    private static List<string> ReadStringArrayCase(JsonElement args, string name)
+    private static List<string> ReadNonBlankStringArray(JsonElement args, string name)
     {
         var list = new List<string>();
         if (args.TryGetProperty(name, out var arr) && arr.ValueKind == JsonValueKind.Array)
@@ -412,7 +412,7 @@ public static class ServicesBridge
                     // days is read without a kind check, so a non-numeric value throws. The range
                     // is in calendar days, so the 200-day default yields fewer than 200 trading
                     // bars.
-                    var days = args.TryGetProperty("days", out var d2) ? d2.GetInt32() : 200;
+                    var days = args.TryGetProperty("days", out var daysEl) ? daysEl.GetInt32() : 200;
                     var endD = DateTime.Today;
                     var req = new StockDailyKlineRequestDto
                     {
@@ -420,9 +420,9 @@ public static class ServicesBridge
                         EndDate = endD,
                         SecuCodes = [kCode]
                     };
-                    var da = await client.GetDailyKlineAsync(req);
+                    var dailyKline = await client.GetDailyKlineAsync(req);
                     // 仅取 code 自身、按 trade_date 升序
-                    return da?.Stocks?.Where(x => string.Equals(x.Code, kCode, StringComparison.OrdinalIgnoreCase))
+                    return dailyKline?.Stocks?.Where(x => string.Equals(x.Code, kCode, StringComparison.OrdinalIgnoreCase))
                         .OrderBy(x => x.TradeDate).ToList() ?? [];
                 }
 
@@ -434,7 +434,7 @@ public static class ServicesBridge
                     // 分时全集
                     var mCode = args.GetProperty("code").GetString() ?? "";
                     // topN falls back to 300 when it is absent or not a JSON number.
-                    var topN = args.TryGetProperty("topN", out var t2) && t2.ValueKind == JsonValueKind.Number ? t2.GetInt32() : 300;
+                    var topN = args.TryGetProperty("topN", out var topNEl) && topNEl.ValueKind == JsonValueKind.Number ? topNEl.GetInt32() : 300;
                     return await client.GetStockMinuteFullAsync(mCode, topN);
                 }
 
@@ -442,7 +442,7 @@ public static class ServicesBridge
                 {
                     // 资金流
                     var cfCode = args.GetProperty("code").GetString() ?? "";
-                    var topN = args.TryGetProperty("topN", out var t3) && t3.ValueKind == JsonValueKind.Number ? t3.GetInt32() : 300;
+                    var topN = args.TryGetProperty("topN", out var topNEl) && topNEl.ValueKind == JsonValueKind.Number ? topNEl.GetInt32() : 300;
                     return await client.GetStockCapitalFlowAsync(cfCode, topN);
                 }
 
@@ -537,7 +537,7 @@ public static class ServicesBridge
             "sync" => await client.SyncAsync(
                 System.Text.Json.JsonSerializer.Deserialize<List<MainService.Shared.Dtos.MetricRuleDto>>(
                     args.GetProperty("rules").GetRawText(), JsonOpts) ?? new List<MainService.Shared.Dtos.MetricRuleDto>(),
-                args.TryGetProperty("forceOverwrite", out var f2) && f2.ValueKind == JsonValueKind.True),
+                args.TryGetProperty("forceOverwrite", out var forceEl) && forceEl.ValueKind == JsonValueKind.True),
             "pullTemplate" => await client.PullTemplateAsync(),
             _ => throw new InvalidOperationException($"未知 metric 方法：{method}")
         };

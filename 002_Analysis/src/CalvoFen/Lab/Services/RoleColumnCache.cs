@@ -63,7 +63,7 @@ public static class RoleColumnCache
     };
 
     /// <summary>每行恒产出的派生列（MI 只存赛道整艇级，组件内由头寸约分得）。后端不预计算
-    /// 口径化字段：不物理化//1e8 万元、不裁不恒成立、已格式化展示值一并删除（T298）。
+    /// 口径化字段：不物理化//1e8 万元、不裁不恒成立、已格式化展示值一并删除。
     /// 派生列只承载原始口径值与校验键本身。key = metric_id（大小写敏感），
     /// value = (派生输出键, 由行推导的值)。</summary>
     private static readonly Dictionary<string, (string Key, Func<DynamicPlateDto, object?> Get)> Derived =

@@ -32,10 +32,10 @@ public static class HostUpdateService
 
     public static string BaseUrl()
     {
-        ApiServiceOptions apiService = App.Services.GetService<ApiServiceOptions>();
+        ApiServiceOptions apiOptions = App.Services.GetService<ApiServiceOptions>();
         // The base must end with '/', because paths such as "api/update/check" are appended
         // without a separator.
-        return apiService?.BaseUrl ?? "https://updates.example/";
+        return apiOptions?.BaseUrl ?? "https://updates.example/";
     }
 
     /// <summary>当前宿主版本（取自程序集）。</summary>
@@ -129,7 +129,7 @@ public static class HostUpdateService
         ClearUpdateDir();
         Directory.CreateDirectory(UpdateDir);
 
-        // 二、文件级比对：本地侧仍按明文相对路径计算 sha256；
+        // 文件级比对：本地侧仍按明文相对路径计算 sha256；
         // 清单 BaseUrl 直下或服务端下载接口均以线上哈希为准校验。
         List<UpdateFileEntry> pending = await FindPendingDownloadFilesAsync(manifest, progress, cancellationToken);
 
@@ -301,9 +301,8 @@ public static class HostUpdateService
             return $"{baseUrl}/soft/update/{escapedPath}";
         }
 
-        string base_ = BaseUrl();
         // Fallback endpoint: here the whole path is one query value, so '/' is escaped too.
-        return $"{base_}api/update/download?path={Uri.EscapeDataString(relativePath)}";
+        return $"{BaseUrl()}api/update/download?path={Uri.EscapeDataString(relativePath)}";
     }
 
     /// <summary>流式下载文件到目标路径（大文件不占内存）。</summary>
